@@ -22,6 +22,6 @@ public static class DiagnosticsPolicy
     /// </summary>
     public static DiagnosticsChoices Resolve(bool licenseResolved, LicenseTier tier, DiagnosticsChoices stored)
         => !licenseResolved ? DiagnosticsChoices.AllOff
-            : tier is LicenseTier.Unlicensed ? DiagnosticsChoices.AllOn
+            : tier is LicenseTier.Free ? DiagnosticsChoices.AllOn
             : stored;
 }

@@ -94,7 +94,7 @@ internal sealed class ClaudeCliProcess : IClaudeCliProcess, IAsyncDisposable
         await SendControlRequestAsync(ClaudeOutgoingControlRequest.SetPermissionMode(mode), _controlAckTimeout, ct);
 
     /// <inheritdoc />
-    public async Task SetModelAsync(string modelId, CancellationToken ct = default) =>
+    public async Task SetModelAsync(string? modelId, CancellationToken ct = default) =>
         await SendControlRequestAsync(ClaudeOutgoingControlRequest.SetModel(modelId), _controlAckTimeout, ct);
 
     /// <inheritdoc />

@@ -70,7 +70,7 @@ public interface IClaudeCliProcess : IAsyncDisposable
     /// <c>ClaudeInitializeResponse.ContextUsage.AvailableModels</c>, so the
     /// id is already known to be one the CLI will accept).
     /// </summary>
-    Task SetModelAsync(string modelId, CancellationToken ct = default);
+    Task SetModelAsync(string? modelId, CancellationToken ct = default);
 
     /// <summary>Writes an <c>interrupt</c> control request to cancel the in-flight turn.</summary>
     Task InterruptAsync(CancellationToken ct = default);

@@ -16,7 +16,6 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IClaudeCliRunner, ClaudeCliRunner>();
         services.TryAddSingleton<IClaudeCliStatusProvider, ClaudeCliStatusProvider>();
         services.TryAddSingleton<ClaudeTranscriptReader>();
-        services.TryAddSingleton<ClaudeSessionIndexReader>();
         return services;
     }
 }

@@ -16,7 +16,7 @@ namespace Aldania.Agents.Protocols.Codex;
 /// </param>
 /// <param name="StrictMcpConfig">Whether the MCP servers the Codex CLI is configured with, other than <paramref name="McpServers"/>, are turned off.</param>
 /// <param name="StrictMcpConfigRequired">Whether starting fails when those servers cannot be listed.</param>
-public sealed record CodexAppServerOptions(
+public sealed partial record CodexAppServerOptions(
     string? CliPath = null,
     string? WorkingDirectory = null,
     IReadOnlyList<McpServerDefinition>? McpServers = null,

@@ -16,7 +16,7 @@ public sealed record CodexFileChange(
     string Path,
     string Kind,
     string Diff,
-    string MovePath
+    string? MovePath
 );
 
 public sealed record CodexTurn(

@@ -11,8 +11,8 @@ public sealed record CodexFileChangeApprovalRequest(
     string ThreadId,
     string TurnId,
     string ItemId,
-    string Reason,
-    string GrantRoot)
+    string? Reason,
+    string? GrantRoot)
     : CodexServerRequest(Id, "item/fileChange/requestApproval")
 {
     public string ThreadId { get; init; } = ThreadId;
@@ -21,9 +21,9 @@ public sealed record CodexFileChangeApprovalRequest(
 
     public string ItemId { get; init; } = ItemId;
 
-    public string Reason { get; init; } = Reason;
+    public string? Reason { get; init; } = Reason;
 
-    public string GrantRoot { get; init; } = GrantRoot;
+    public string? GrantRoot { get; init; } = GrantRoot;
 }
 
 /// <summary>
@@ -113,7 +113,3 @@ public readonly record struct CodexRequestId : IEquatable<CodexRequestId>
     public override string ToString() => _text ?? _number.ToString(CultureInfo.InvariantCulture);
 }
 
-/// <summary>
-/// An item of a Codex thread.
-/// </summary>
-public abstract record CodexThreadItem(string Id);

@@ -15,7 +15,7 @@ internal sealed class AgentChatClientFactory : IAgentChatClientFactory
     /// </summary>
     private const string LocalPlaceholderKey = "local";
 
-    /// <summary>The Anthropic API's own origin.</summary>
+    /// <summary>The Anthropic API's own origin, unless ANTHROPIC_BASE_URL names another.</summary>
     private const string AnthropicBaseUrl = "https://api.anthropic.com";
 
     /// <summary>A shared HTTP client for the Anthropic API with automatic decompression and an
@@ -81,16 +81,19 @@ internal sealed class AgentChatClientFactory : IAgentChatClientFactory
         {
             ApiKey = key,
             AuthToken = null,
-            BaseUrl = AnthropicBaseUrl,
+            BaseUrl = Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") is { Length: > 0 } url ? url : AnthropicBaseUrl,
             HttpClient = AnthropicHttp,
         }.AsIChatClient(model.Id);
 
     /// <summary>
     /// OpenAI goes through the Responses client, whereas a local endpoint uses the chat-completions
-    /// client, which OpenAI-compatible local servers are expected to implement.
+    /// client, which OpenAI-compatible local servers are expected to implement. OPENAI_BASE_URL, when
+    /// set, replaces the SDK's default address.
     /// </summary>
     private static IChatClient CreateOpenAI(AgentModel model, string key)
-        => new OpenAIClient(key).GetResponsesClient().AsIChatClient(model.Id);
+        => (Environment.GetEnvironmentVariable("OPENAI_BASE_URL") is { Length: > 0 } url
+            ? new OpenAIClient(new ApiKeyCredential(key), new OpenAIClientOptions { Endpoint = new Uri(url) })
+            : new OpenAIClient(key)).GetResponsesClient().AsIChatClient(model.Id);
 
     /// <summary>
     /// A local OpenAI-compatible endpoint through its chat-completions client; the key is a
@@ -115,4 +118,7 @@ public sealed class AgentProviderNotConfiguredException : Exception
     /// that specific provider.
     /// </summary>
     public AgentModelProvider Provider { get; }
+
+    public AgentProviderNotConfiguredException(AgentModelProvider provider)
+        : base($"No {provider} provider is configured.") => Provider = provider;
 }

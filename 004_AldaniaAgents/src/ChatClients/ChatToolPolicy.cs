@@ -82,7 +82,7 @@ internal sealed class ChatToolPolicy
         // A call naming an unknown tool is described as generic.
         var kind = _byName.TryGetValue(call.Name, out var tool)
             ? AgentToolKinds.KindOf(tool)
-            : AgentToolKind.Generic;
+            : AgentToolKind.Other;
 
         return new AgentToolRequest(
             call.Name,
@@ -124,7 +124,7 @@ internal sealed class ChatToolPolicy
         // Only calls not settled by the rules above reach the evaluator, and anything but Allow
         // asks the person.
         var context = new AgentToolApprovalContext(_workingDirectory, mode, _provider);
-        return _evaluator.Evaluate(request, context) == AgentToolApprovalVerdict.Allow
+        return _evaluator.Evaluate(request, context) == AgentToolApprovalDecision.AutoApprove
             ? new ChatToolDecision(ChatToolOutcome.AutoApprove, request)
             : new ChatToolDecision(ChatToolOutcome.Ask, request);
     }

@@ -133,6 +133,30 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
         _loop = RunLoopAsync();
     }
 
+    /// <summary>
+    /// Adds the message to the transcript and writes it to the CLI. The turn is not awaited: the
+    /// CLI's result message sets the status back to Idle or Errored.
+    /// </summary>
+    public async Task SendAsync(string text, CancellationToken ct = default)
+    {
+        lock (_lock)
+        {
+            ThrowIfEnded();
+            AddEntry(ClaudeEntryMapper.User(text, DateTimeOffset.UtcNow));
+            SetStatus(AgentConversationStatus.Working);
+        }
+
+        try
+        {
+            await _process.SendUserMessageAsync(text, ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            SetStatus(AgentConversationStatus.Errored, $"Could not send the message: {ex.Message}");
+            throw;
+        }
+    }
+
     public async Task RespondToApprovalAsync(
         string requestId,
         ApprovalDecision decision,
@@ -505,7 +529,7 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
 
         // Questions always go to the host, because the user's answer must travel back inside the
         // permission reply. No rule can auto-approve one.
-        if (!isQuestion && _evaluator.Evaluate(descriptor, context) is AgentToolApprovalVerdict.AutoApprove)
+        if (!isQuestion && _evaluator.Evaluate(descriptor, context) is AgentToolApprovalDecision.AutoApprove)
         {
             await _process.RespondToControlRequestAsync(control.RequestId, ClaudeControlResponseBody.Allow(input));
             EnsureToolEntry(toolUseId, toolName, input, AgentApprovalStatus.AutoApproved);

@@ -99,14 +99,14 @@ internal sealed class ClaudeCodeConversationFactory : IClaudeCodeConversationFac
         return new ClaudeCliOptions(
             WorkingDirectory: options.WorkingDirectory,
             PermissionMode: options.PermissionMode.ToClaude(),
-            Model: model.ToCliModelId(),
+            ModelId: model.ToCliModelId(),
             ResumeSessionId: options.ResumeSessionId,
             (IReadOnlyList<string>?)null,
-            ClaudePath: cliPath,
+            CliPath: cliPath,
             SystemPromptAppendix: options.SystemPromptAppendix,
             McpServers: AgentMcpServers.ToDefinitions(options.McpServers),
             Effort: effort,
-            MaxBudgetUsd: options.MaxBudgetUsd,
+            MaxBudgetUsd: options.MaxBudgetUsd is { } b && !double.IsNaN(b) ? b : null,
             AdditionalDirectories: options.AdditionalDirectories,
             Environment: options.Environment,
             StrictMcpConfig: options.StrictMcpConfig);
@@ -137,9 +137,7 @@ public static class ClaudeCodeConversationOptionsExtensions
             combined[i++] = server;
         }
         combined[i] = new AgentHttpMcpServer(name, endpoint);
-        updated.McpServers = combined;
-
-        return updated;
+        return updated with { McpServers = combined };
     }
 
     /// <summary>

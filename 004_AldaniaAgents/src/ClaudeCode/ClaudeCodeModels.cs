@@ -15,7 +15,7 @@ internal static class ClaudeCodeModels
     internal static string? ToCliModelId(this AgentModel model)
     {
         // Passing another provider's model is a programming error, not a fallback to the default.
-        if (model.Provider != AgentProvider.ClaudeCode)
+        if (model.Provider != AgentModelProvider.ClaudeCode)
         {
             throw new ArgumentException(
                 $"{model.DisplayName} is a {model.Provider} model, not a Claude Code one.",

@@ -195,7 +195,7 @@ internal static class ClaudeEntryMapper
                     Contents = [new TextContent(entry.Text)],
                     Timestamp = timestamp
                 },
-                ClaudeTranscriptRole.Tool => ToolUse(
+                ClaudeTranscriptRole.ToolUse => ToolUse(
                     entry.ToolUseId ?? string.Empty,
                     entry.ToolName ?? string.Empty,
                     entry.ToolInput ?? default,

@@ -1,6 +1,5 @@
 using Aldania.Agents.Approvals;
 using Aldania.Agents.Conversations;
-using Aldania.Protocols.Formats.Claude;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Text.Json;

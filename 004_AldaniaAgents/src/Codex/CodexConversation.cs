@@ -1167,7 +1167,7 @@ internal sealed class CodexConversation : IAgentConversation
         {
             var input = CodexEntryMapper.AskedShellInput(started, command.Command, command.Cwd, command.Reason);
             var asked = CodexEntryMapper.ToolCall(request.ItemId, "shell", input);
-            return new PendingApproval(request.RequestId, asked, input, hasSuggestions: false)
+            return new PendingApproval(request.RequestId, asked, input, IsQuestion: false)
             {
                 Tool = new AgentToolRequest("shell", input, AgentToolKind.Shell,
                     CodexEntryMapper.CommandOf(input))
@@ -1176,7 +1176,7 @@ internal sealed class CodexConversation : IAgentConversation
 
         var edit = (CodexFileChangeApprovalRequest)request.Wire;
         var patchInput = CodexEntryMapper.AskedPatchInput(started, edit.GrantRoot, edit.Reason);
-        return new PendingApproval(request.RequestId, call, patchInput, hasSuggestions: false)
+        return new PendingApproval(request.RequestId, call, patchInput, IsQuestion: false)
         {
             Tool = new AgentToolRequest("apply_patch", patchInput, AgentToolKind.Write)
         };

@@ -33,7 +33,7 @@ internal sealed class CodexOneShot
     {
         // A scratch directory is made only when tools are off, so the thread cannot reach the
         // caller's working directory; it is removed in the outer finally.
-        DirectoryInfo? scratch = request.Tools == CodexOneShotTools.None
+        DirectoryInfo? scratch = request.Tools == AgentToolAccess.None
             ? Directory.CreateTempSubdirectory("agents-oneshot-")
             : null;
 
@@ -54,7 +54,7 @@ internal sealed class CodexOneShot
             try
             {
                 server = await servers.StartAsync(new CodexAppServerOptions(
-                    Executable: cliPath,
+                    CliPath: cliPath,
                     WorkingDirectory: workingDirectory,
                     ClientVersion: CodexConversationFactory.ClientVersion,
                     Environment: AgentProcessTag.Merge(request.Environment, tag)),
@@ -62,7 +62,7 @@ internal sealed class CodexOneShot
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                throw new AgentOneShotException(model, AgentOneShotFailure.Unavailable, ex.Message, inner: ex);
+                throw new AgentOneShotException(model, AgentOneShotFailure.Unavailable, ex.Message, innerException: ex);
             }
             catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
             {
@@ -120,15 +120,15 @@ internal sealed class CodexOneShot
         }
         catch (CodexRpcException ex)
         {
-            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, ex.Message, inner: ex);
+            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, ex.Message, innerException: ex);
         }
         catch (IOException ex)
         {
-            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, "The Codex app server closed its input.", inner: ex);
+            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, "The Codex app server closed its input.", innerException: ex);
         }
         catch (TimeoutException ex)
         {
-            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, "The Codex app server did not answer.", inner: ex);
+            throw new AgentOneShotException(model, AgentOneShotFailure.ProviderError, "The Codex app server did not answer.", innerException: ex);
         }
     }
 
@@ -214,7 +214,7 @@ internal sealed class CodexOneShot
         // A blank system prompt is treated as absent so the no-tools instruction does not follow
         // stray blank lines.
         string? caller = string.IsNullOrWhiteSpace(request.SystemPrompt) ? null : request.SystemPrompt;
-        if (request.Tools != CodexOneShotTools.None) return caller;
+        if (request.Tools != AgentToolAccess.None) return caller;
 
         return caller is null
             ? NoToolsInstruction
@@ -229,7 +229,7 @@ internal sealed class CodexOneShot
             OutputTokens: turn.Usage?.OutputTokens ?? 0L);
 
         if (request.ResponseSchema is null)
-            return new AgentOneShotResult(model, turn.Text, StructuredOutput: null, usage, duration);
+            return new AgentOneShotResult(model, turn.Text, Output: null, usage, duration);
 
         // With a schema, the answer must parse as a JSON object; arrays, scalars and unparseable
         // text all fail as InvalidOutput.
@@ -247,7 +247,7 @@ internal sealed class CodexOneShot
 
     private static AgentOneShotException TimedOut(AgentModel model, AgentOneShotRequest request, Exception inner)
         => new(model, AgentOneShotFailure.Timeout,
-            $"{model.DisplayName} did not answer within {request.Timeout}.", inner: inner);
+            $"{model.DisplayName} did not answer within {request.Timeout}.", innerException: inner);
 
     private static async Task<int?> StopAsync(ICodexAppServer server)
     {

@@ -10,13 +10,11 @@ namespace Aldania.Agents.Codex;
 internal static class CodexPermissionModes
 {
     /// <summary>
-    /// Only BypassPermissions and DontAsk run without asking; every other mode, including Plan,
-    /// uses "untrusted".
+    /// Every mode uses "untrusted", so Codex always asks; Auto's requests are then accepted by the
+    /// conversation itself, which keeps edits inside the workspace.
     /// </summary>
     internal static string ToApprovalPolicy(this AgentPermissionMode mode)
-        => mode is AgentPermissionMode.BypassPermissions or AgentPermissionMode.DontAsk
-            ? "never"
-            : "untrusted";
+        => "untrusted";
 
     /// <summary>
     /// Plan is the only read-only mode; all other modes may write within the workspace.

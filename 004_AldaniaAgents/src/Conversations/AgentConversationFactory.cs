@@ -149,7 +149,7 @@ internal sealed class AgentConversationFactory(
             Effort: options.Effort,
             AdditionalDirectories: options.AdditionalDirectories,
             Environment: options.Environment,
-            SelfServerName: options.HostTools?.ServerName,
+            HostServerName: options.HostTools?.ServerName,
             StrictMcpConfig: options.StrictMcpConfig);
 
     /// <summary>
@@ -170,7 +170,7 @@ internal sealed class AgentConversationFactory(
             Effort: options.Effort,
             AdditionalDirectories: options.AdditionalDirectories,
             Environment: options.Environment,
-            SelfServerName: options.HostTools?.ServerName,
+            HostServerName: options.HostTools?.ServerName,
             StrictMcpConfig: options.StrictMcpConfig);
 
     /// <summary>
@@ -195,7 +195,7 @@ internal sealed class AgentConversationFactory(
         CancellationToken ct)
     {
         // When memory is off, recall is never resolved, so memory recall need not be registered.
-        if (options.Memory == AgentMemoryScope.None)
+        if (options.Memory == AgentMemoryScopes.None)
         {
             return null;
         }
@@ -306,7 +306,7 @@ internal sealed class AgentConversationFactory(
         // leave the conversation unable to see the shells its tools start.
         return new ChatClientConversationOptions(
             Model: options.Model,
-            Instructions: prompt,
+            SystemPrompt: prompt,
             Tools: tools,
             PriorEntries: options.PriorEntries,
             ConversationId: id,

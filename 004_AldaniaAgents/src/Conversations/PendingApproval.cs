@@ -11,7 +11,7 @@ public sealed record PendingApproval(
     string RequestId,
     FunctionCallContent ToolCall,
     JsonElement Input,
-    bool IsQuestion)
+    bool IsQuestion = false)
 {
     /// <summary>Tool request derived from the call's name and input.</summary>
     public AgentToolRequest Tool { get; init; } =

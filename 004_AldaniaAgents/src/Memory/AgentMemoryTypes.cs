@@ -5,11 +5,6 @@ namespace Aldania.Agents.Memory;
 /// </summary>
 [Flags]
 public enum AgentMemoryScopes { None = 0, User = 1, Repository = 2, All = User | Repository }
-/// <summary>
-/// Refused means nothing was written; Replaced means an existing memory with the same name was
-/// overwritten.
-/// </summary>
-public enum AgentMemorySaveOutcome { Saved, Replaced, Refused }
 
 public interface IAgentMemoryRecall { Task<string> RenderAsync(AgentMemoryRequest request, CancellationToken ct = default); }
 /// <summary>

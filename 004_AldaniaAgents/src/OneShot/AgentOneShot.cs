@@ -153,8 +153,8 @@ internal sealed class AgentOneShot : IAgentOneShot
 
         AgentEnvironment.Validate(request.Environment, nameof(request));
 
-        // A null budget means no limit; only a set value of zero or less is rejected.
-        if (request.MaxBudgetUsd is <= 0)
+        // A null budget means no limit; only a set value of zero or less, or NaN, is rejected.
+        if (request.MaxBudgetUsd is { } b && (double.IsNaN(b) || b <= 0))
             throw new ArgumentException("MaxBudgetUsd must be positive.", nameof(request));
 
         // Checked last and against the file system, so a missing directory fails here rather than

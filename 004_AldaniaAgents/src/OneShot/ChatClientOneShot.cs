@@ -96,7 +96,7 @@ internal sealed class ChatClientOneShot
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                var failure = IsUnreachable(e) ? AgentOneShotFailure.Unavailable : AgentOneShotFailure.ModelFailed;
+                var failure = IsUnreachable(e) ? AgentOneShotFailure.Unavailable : AgentOneShotFailure.ProviderError;
                 throw new AgentOneShotException(model, failure, e.Message, innerException: e);
             }
 
@@ -131,7 +131,7 @@ internal sealed class ChatClientOneShot
         // The cost goes through the pricing's from-tokens computation rather than a number the
         // provider computed itself.
         var cost = model.Pricing?.CostOf(input, details?.CachedInputTokenCount ?? 0, output) ?? 0;
-        return new AgentUsage(cost, TurnsConsumed: 1, InputTokens: input, OutputTokens: output);
+        return new AgentUsage(cost, Turns: 1, InputTokens: input, OutputTokens: output);
     }
 
     // A schema is a request, not a guarantee. This tolerates the fences models add anyway, and

@@ -116,8 +116,8 @@ internal sealed class ClaudeCodeOneShot
             Prompt: request.Prompt,
             ModelId: model.ToCliModelId(),
             SystemPrompt: request.SystemPrompt,
-            AllowedTools: allowedTools,
-            DisableTools: readOnly,
+            Tools: allowedTools,
+            Restricted: readOnly,
             JsonSchema: request.ResponseSchema?.GetRawText(),
             Effort: effort,
             MaxBudgetUsd: request.MaxBudgetUsd,
@@ -174,7 +174,7 @@ internal sealed class ClaudeCodeOneShot
         // `total_cost_usd` is the CLI's own trailing-turn estimate - not a meter of the run - so
         // it is the only cost signal a one-shot has. Where the CLI withholds it (a flat-rate
         // subscription) none is reported, rather than a fabricated `$0`.
-        var usage = new AgentUsage(output.TotalCostUsd, requestCount: 1, output.InputTokens, output.OutputTokens);
+        var usage = new AgentUsage(output.TotalCostUsd, Turns: 1, output.InputTokens, output.OutputTokens);
         // An answer with no result text yields an empty string, never null.
         return new AgentOneShotResult(model, output.Result ?? string.Empty, output.StructuredOutput, usage, duration);
     }

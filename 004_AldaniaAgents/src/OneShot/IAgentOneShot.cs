@@ -5,43 +5,6 @@ using Aldania.Agents.Models;
 namespace Aldania.Agents.OneShot;
 
 /// <summary>
-/// A bounded, non-interactive request to one model: prompt in, text out, nothing else.
-/// </summary>
-/// <remarks>
-/// <para>
-/// A one-shot is not a session. It owns no conversation, no transcript and no history: each run
-/// is a fresh single-turn call, and it may run for several models in parallel and keep every
-/// result. This is what distinguishes a one-shot from a conversation seat, which is a bootstrap
-/// persona surface intended to be followed up with.
-/// </para>
-/// <para>
-/// The natural shape is a council — hand one prompt to several models, keep all the answers and
-/// weigh them — but nothing here composes across models.
-/// </para>
-/// <para>
-/// <see cref="AgentToolAccess.None"/> is the load-bearing choice: a one-shot may reason over
-/// what the host feeds it, but it cannot read, search or fetch anything itself.
-/// </para>
-/// </remarks>
-public interface IAgentOneShot
-{
-    /// <summary>
-    /// Runs the request against a model already resolved through <see cref="IAgentModelCatalog"/>.
-    /// </summary>
-    /// <remarks>
-    /// Passing a <c>codex/*</c> or any other non-CLI model is a programmer error rather than a
-    /// runtime condition, hence the <see cref="ArgumentException"/>. A debug-only sentinel model
-    /// (<see cref="AgentModelFamilies.Echo"/>) is the deliberate exception: it is a diagnostic
-    /// echo seat with no metering or guardrail that an agent can run to circuit-test the host's
-    /// roster and transport without paying for a real seat, so it rides the same entry point
-    /// rather than a separate path.
-    /// </remarks>
-    /// <exception cref="ArgumentException">The model is an external CLI seat.</exception>
-    /// <exception cref="AgentOneShotException">The model refused, timed out or returned unusable output.</exception>
-    ValueTask<AgentOneShotResult> RunAsync(AgentModel model, AgentOneShotRequest request, CancellationToken ct);
-}
-
-/// <summary>
 /// What to ask one model.
 /// </summary>
 /// <param name="Prompt">

@@ -45,5 +45,5 @@ public partial class AgentConversationView
     /// deciding; only Working and any other status disable the bar.
     /// </summary>
     private bool CanSend => Status == AgentConversationStatus.Idle
-                            || Status == AgentConversationStatus.AwaitingApproval;
+                            || Status == AgentConversationStatus.WaitingForApproval;
 }

@@ -338,7 +338,7 @@ public class AgentEntryView : ComponentBase
     {
         AgentApprovalStatus.Approved or AgentApprovalStatus.AutoApproved => Color.Success,
         AgentApprovalStatus.Denied => Color.Error,
-        AgentApprovalStatus.Waiting => Color.Warning,
+        AgentApprovalStatus.Pending => Color.Warning,
         _ => Color.Default,
     };
 
@@ -347,7 +347,7 @@ public class AgentEntryView : ComponentBase
         AgentApprovalStatus.AutoApproved => "auto-approved",
         AgentApprovalStatus.Approved => "approved",
         AgentApprovalStatus.Denied => "denied",
-        AgentApprovalStatus.Waiting => "waiting",
+        AgentApprovalStatus.Pending => "waiting",
         _ => string.Empty,
     };
 }

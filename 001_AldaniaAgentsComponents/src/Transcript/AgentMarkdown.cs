@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Markdig;
+using Markdig.Syntax;
 
 namespace Aldania.Agents.Components.Transcript;
 

@@ -27,6 +27,7 @@ internal sealed class ShellProcess : IShellProcess
     private readonly TaskCompletionSource<int> _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly SemaphoreSlim _stopping = new(1, 1);
     private volatile bool _leaderExited;
+    private int _disposed;
 
     private ShellProcess(Process process, bool ownGroup, WindowsJob? job)
     {
@@ -169,6 +170,11 @@ internal sealed class ShellProcess : IShellProcess
 
     public async ValueTask DisposeAsync()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) == 1)
+        {
+            return;
+        }
+
         // Nothing outlives its owner: a leader still running is killed with its group.
         if (!_leaderExited)
         {
@@ -181,6 +187,8 @@ internal sealed class ShellProcess : IShellProcess
             }
         }
 
+        // The exit is observed before the Process object goes away.
+        await Task.WhenAny(_done.Task, Task.Delay(2 * DrainGrace));
         _job?.Dispose();
         _process.Dispose();
     }
@@ -229,9 +237,18 @@ internal sealed class ShellProcess : IShellProcess
 
     private async Task MonitorAsync(Task drained)
     {
-        await _process.WaitForExitAsync();
+        int code;
+        try
+        {
+            await _process.WaitForExitAsync();
+            code = _process.ExitCode;
+        }
+        catch (InvalidOperationException)
+        {
+            code = -1;
+        }
+
         _leaderExited = true;
-        var code = _process.ExitCode;
         // Exited comes after the last line, unless a descendant keeps the pipes open past the grace.
         await Task.WhenAny(drained, Task.Delay(DrainGrace));
         _done.TrySetResult(code);

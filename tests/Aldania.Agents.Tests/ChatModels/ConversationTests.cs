@@ -1,0 +1,31 @@
+using Aldania.Agents.Conversations;
+using Aldania.Agents.Models;
+using Microsoft.Extensions.AI;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Aldania.Agents.Tests.ChatModels;
+
+[Collection("ChatModels")]
+public sealed class ConversationTests(ChatModelFixture fx)
+{
+    public static TheoryData<string> Providers => ["OpenAI", "Anthropic", "Local"];
+    static AgentModel ModelOf(string p) => p switch { "OpenAI" => Chat.OpenAI, "Anthropic" => Chat.Anthropic, _ => Chat.Local };
+
+    [Theory, MemberData(nameof(Providers))]
+    public async Task Turn_streams_text_usage_and_turn_end_then_keeps_entries(string provider)
+    {
+        using var dir = new Scratch();
+        await using var sp = fx.Services();
+        await using var c = await sp.GetRequiredService<IAgentConversationFactory>()
+            .StartAsync(new(ModelOf(provider), dir.Path, AgentPermissionMode.Default));
+        var events = await c.SayAsync("hello there");
+
+        Assert.Equal(AgentConversationStatus.Idle, Assert.IsType<StatusChanged>(events[^1]).Status);
+        Assert.Contains(events, e => e is EntryAdded { Entry.Role: AgentEntryRole.Assistant });
+        var usage = Assert.IsType<UsageChanged>(events.Last(e => e is UsageChanged)).Usage;
+        Assert.Equal((1, 3), (usage.Turns, (int)usage.OutputTokens));
+        Assert.True(usage.InputTokens > 2);
+        Assert.Equal(["hello there", "Echo: hello there"], c.Entries.Select(e => e.Text));
+        Assert.All(c.Entries, e => Assert.True(e.IsComplete));
+    }
+}

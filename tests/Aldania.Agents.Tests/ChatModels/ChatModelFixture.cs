@@ -50,12 +50,6 @@ public sealed class ChatModelFixture : IAsyncLifetime
     }
 }
 
-sealed class Scratch : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("chat-tests-").FullName;
-    public void Dispose() => Directory.Delete(Path, true);
-}
-
 static class Chat
 {
     public static readonly AgentModel OpenAI = AgentModels.OpenAI.Gpt6Luna, Anthropic = AgentModels.Anthropic.Haiku45,

@@ -9,12 +9,12 @@ namespace Aldania.Agents.Tests.ChatModels;
 public sealed class ConversationTests(ChatModelFixture fx)
 {
     public static TheoryData<string> Providers => ["OpenAI", "Anthropic", "Local"];
-    static AgentModel ModelOf(string p) => p switch { "OpenAI" => Chat.OpenAI, "Anthropic" => Chat.Anthropic, _ => Chat.Local };
+    internal static AgentModel ModelOf(string p) => p switch { "OpenAI" => Chat.OpenAI, "Anthropic" => Chat.Anthropic, _ => Chat.Local };
 
     [Theory, MemberData(nameof(Providers))]
     public async Task Turn_streams_text_usage_and_turn_end_then_keeps_entries(string provider)
     {
-        using var dir = new Scratch();
+        using var dir = new TempDir();
         await using var sp = fx.Services();
         await using var c = await sp.GetRequiredService<IAgentConversationFactory>()
             .StartAsync(new(ModelOf(provider), dir.Path, AgentPermissionMode.Default));

@@ -1,0 +1,41 @@
+using Aldania.Agents.ChatClients;
+using Aldania.Agents.Conversations;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Aldania.Agents.Tests.ChatModels;
+
+[Collection("ChatModels")]
+public sealed class ToolTests(ChatModelFixture fx)
+{
+    static string Write(string path) => $$"""call write_file {"path":"{{path}}","content":"x"}""";
+
+    [Theory, MemberData(nameof(ConversationTests.Providers), MemberType = typeof(ConversationTests))]
+    public async Task Write_waits_for_approval_and_runs_or_not_as_decided(string provider)
+    {
+        using var dir = new TempDir();
+        await using var sp = fx.Services();
+        await using var c = (IChatClientConversation)await sp.GetRequiredService<IAgentConversationFactory>()
+            .StartAsync(new(ConversationTests.ModelOf(provider), dir.Path, AgentPermissionMode.Default));
+
+        await c.SayAsync(Write("a.txt"));
+        Assert.Equal(AgentConversationStatus.WaitingForApproval, c.Status);
+        Assert.Equal("write_file", c.PendingApproval!.ToolCall.Name);
+        await c.RespondToApprovalAsync(c.PendingApproval.RequestId, new(true));
+        await c.TurnAsync();
+        Assert.Equal("x", File.ReadAllText(Path.Combine(dir.Path, "a.txt")));
+        Assert.StartsWith("Tool write_file returned:", c.Entries[^1].Text);
+
+        await c.SayAsync(Write("b.txt"));
+        await c.RespondToApprovalAsync(c.PendingApproval!.RequestId, new(false, Message: "not there"));
+        await c.TurnAsync();
+        Assert.False(File.Exists(Path.Combine(dir.Path, "b.txt")));
+        Assert.Contains("not there", c.Entries[^1].Text);
+
+        await c.SayAsync(Write("c.txt"));
+        await c.AllowAlwaysAsync(c.PendingApproval!.RequestId);
+        await c.TurnAsync();
+        await c.SayAsync(Write("d.txt"));
+        Assert.Equal(AgentConversationStatus.Idle, c.Status);
+        Assert.True(File.Exists(Path.Combine(dir.Path, "c.txt")) && File.Exists(Path.Combine(dir.Path, "d.txt")));
+    }
+}

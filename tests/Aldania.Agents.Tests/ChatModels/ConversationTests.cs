@@ -28,4 +28,26 @@ public sealed class ConversationTests(ChatModelFixture fx)
         Assert.Equal(["hello there", "Echo: hello there"], c.Entries.Select(e => e.Text));
         Assert.All(c.Entries, e => Assert.True(e.IsComplete));
     }
+
+    [Fact]
+    public async Task Interrupt_ends_the_running_turn_then_a_new_turn_runs_and_stop_ends_the_events()
+    {
+        using var dir = new TempDir();
+        await using var sp = fx.Services();
+        var c = await sp.GetRequiredService<IAgentConversationFactory>().StartAsync(new(Chat.Anthropic, dir.Path, AgentPermissionMode.Auto));
+        await c.SendAsync("""call run_command {"command":"sleep 30"}""");
+        await c.UntilAsync(e => e is ProcessStarted);
+        var started = DateTime.UtcNow;
+        await c.InterruptAsync();
+        var events = await c.TurnAsync();
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
+        Assert.Equal(AgentConversationStatus.Idle, c.Status);
+
+        await c.SayAsync("again");
+        Assert.Equal("Echo: again", c.Entries[^1].Text);
+        await c.StopAsync();
+        var rest = await c.Events.ReadAllAsync().ToListAsync();
+        Assert.IsType<ConversationEnded>(rest[^1]);
+        Assert.Equal(AgentConversationStatus.Ended, c.Status);
+    }
 }

@@ -38,4 +38,21 @@ public sealed class ToolTests(ChatModelFixture fx)
         Assert.Equal(AgentConversationStatus.Idle, c.Status);
         Assert.True(File.Exists(Path.Combine(dir.Path, "c.txt")) && File.Exists(Path.Combine(dir.Path, "d.txt")));
     }
+
+    [Fact]
+    public async Task Run_command_runs_through_the_shell_executor_and_its_output_reaches_the_model()
+    {
+        using var dir = new TempDir();
+        await using var sp = fx.Services();
+        await using var c = await sp.GetRequiredService<IAgentConversationFactory>()
+            .StartAsync(new(Chat.Local, dir.Path, AgentPermissionMode.Auto));
+        var events = await c.SayAsync("""call run_command {"command":"echo out-$((6*7)); pwd"}""");
+
+        Assert.Contains(events, e => e is ProcessStarted { Process.Role: AgentProcessRole.Command });
+        Assert.Contains(events, e => e is ProcessExited { ExitCode: 0 });
+        var answer = c.Entries[^1].Text;
+        Assert.StartsWith("Tool run_command returned:", answer);
+        Assert.Contains("out-42", answer);
+        Assert.Contains(new DirectoryInfo(dir.Path).Name, answer);
+    }
 }

@@ -59,6 +59,7 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
     private string _answering;
     private int _disposed;
     private int _stopRequested;
+    private int _interruptRequested;
 
     /// <summary>Creates a conversation around an already launched process.</summary>
     /// <param name="id">The conversation's identifier.</param>
@@ -224,7 +225,12 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
         Model = model;
     }
 
-    public Task InterruptAsync(CancellationToken ct = default) => _process.InterruptAsync(ct);
+    public Task InterruptAsync(CancellationToken ct = default)
+    {
+        // The CLI ends an interrupted turn with an error result, which is not an error here.
+        Volatile.Write(ref _interruptRequested, 1);
+        return _process.InterruptAsync(ct);
+    }
 
     public AgentEntry AddNote(string text)
     {
@@ -475,13 +481,14 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
         // this result.
         AddEntry(ClaudeEntryMapper.FromResult(result, Usage, DateTimeOffset.UtcNow));
 
-        if (result.IsError)
+        if (result.IsError && Interlocked.Exchange(ref _interruptRequested, 0) == 0)
         {
             // The error text falls back from the result text to the subtype, then to fixed text.
             SetStatus(AgentConversationStatus.Errored, result.Result ?? result.Subtype ?? "The turn ended with an error.");
         }
         else
         {
+            Volatile.Write(ref _interruptRequested, 0);
             SetStatus(AgentConversationStatus.Idle);
         }
     }

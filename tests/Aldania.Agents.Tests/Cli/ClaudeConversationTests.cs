@@ -1,0 +1,86 @@
+using Aldania.Agents.Conversations;
+using Aldania.Agents.Models;
+using Aldania.Agents.Protocols.ClaudeCode;
+
+namespace Aldania.Agents.Tests.Cli;
+
+[Collection("cli")]
+public sealed class ClaudeConversationTests(CliHost cli)
+{
+    private static async Task<PendingApproval> AskAsync(IAgentConversation c, string command)
+    {
+        await c.SendAsync($"call Bash {{\"command\": \"{command}\"}}");
+        var ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+        Assert.Equal((AgentConversationStatus.WaitingForApproval, "Bash"), (c.Status, ask.ToolCall.Name));
+        return ask;
+    }
+
+    [Fact(Timeout = 180_000)]
+    public async Task Claude_conversation_talks_asks_switches_interrupts_stops_and_resumes()
+    {
+        var work = cli.NewWork();
+        var c = await cli.StartAsync(AgentModels.ClaudeCode.Default, work);
+        string session;
+        await using (c)
+        {
+            var seen = await c.SayAsync("hello there");
+            Assert.Contains(seen, e => e is EntryAdded { Entry: { Role: AgentEntryRole.Assistant, Text: "Echo: hello there" } });
+            Assert.Equal(AgentConversationStatus.Idle, c.Status);
+            Assert.True(c.Usage is { InputTokens: > 0, Turns: 1, CostUsd: > 0 }, c.Usage.ToString());
+            Assert.Contains(c.Entries, e => e.Role == AgentEntryRole.User && e.Text == "hello there");
+            session = c.SessionId;
+            Assert.False(string.IsNullOrEmpty(session));
+
+            var ask = await AskAsync(c, "touch allowed.txt; echo from-bash");
+            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
+            await c.TurnAsync();
+            Assert.Contains(c.Entries, e => e is { Role: AgentEntryRole.Assistant, ApprovalStatus: AgentApprovalStatus.Approved } && e.ToolCallId == ask.ToolCall.CallId);
+            Assert.Equal("Tool Bash returned: from-bash", c.Entries[^2].Text);
+            Assert.True(File.Exists(Path.Combine(work, "allowed.txt")));
+
+            ask = await AskAsync(c, "touch denied.txt");
+            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(false, Message: "not on my watch"));
+            await c.TurnAsync();
+            Assert.Contains(c.Entries, e => e.ApprovalStatus == AgentApprovalStatus.Denied && e.ToolCallId == ask.ToolCall.CallId);
+            Assert.Contains("not on my watch", c.Entries[^2].Text);
+            Assert.False(File.Exists(Path.Combine(work, "denied.txt")));
+
+            await c.SetPermissionModeAsync(AgentPermissionMode.AcceptEdits);
+            await c.SetModelAsync(AgentModels.ClaudeCode.Sonnet5);
+            var file = Path.Combine(work, "edit.txt");
+            seen = await c.SayAsync($"call Write {System.Text.Json.JsonSerializer.Serialize(new { file_path = file, content = "written" })}");
+            Assert.DoesNotContain(seen, e => e is ApprovalRequested);
+            Assert.Equal("written", File.ReadAllText(file));
+            Assert.Equal((AgentPermissionMode.AcceptEdits, AgentModels.ClaudeCode.Sonnet5), (c.PermissionMode, c.Model));
+            var transcript = ClaudeTranscriptReader.GetTranscriptPath(work, session, cli.Home);
+            Assert.Contains("\"model\":\"claude-sonnet-5\"", File.ReadAllText(transcript));
+
+            await c.SetPermissionModeAsync(AgentPermissionMode.Default);
+            ask = await AskAsync(c, "timeout 30 tail -f /dev/null");
+            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
+            await Task.Delay(1000);
+            var started = DateTime.UtcNow;
+            await c.InterruptAsync();
+            await c.TurnAsync();
+            Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+            Assert.Equal(AgentConversationStatus.Idle, c.Status);
+            await c.SayAsync("still here");
+            Assert.Equal(AgentConversationStatus.Idle, c.Status);
+
+            await c.StopAsync();
+            var end = (ConversationEnded)(await c.UntilAsync(e => e is ConversationEnded))[^1];
+            Assert.True(end.Stopped);
+            Assert.Equal(AgentConversationStatus.Ended, c.Status);
+            Assert.True(CliHost.NoneTagged(c.Id));
+        }
+
+        var resumed = await cli.StartAsync(AgentModels.ClaudeCode.Default, work, resume: session);
+        await using (resumed)
+        {
+            await resumed.SayAsync("back again");
+            Assert.Equal((session, "Echo: back again"), (resumed.SessionId, resumed.Entries[^2].Text));
+            Assert.True(resumed.Usage.InputTokens > c.Usage.InputTokens / c.Usage.Turns, $"{resumed.Usage} {c.Usage}");
+        }
+        Assert.True(CliHost.NoneTagged(resumed.Id));
+    }
+}

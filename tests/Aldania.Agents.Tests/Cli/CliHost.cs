@@ -1,0 +1,113 @@
+using Aldania.Agents.ChatClients;
+using Aldania.Agents.Conversations;
+using Aldania.Agents.Memory;
+using Aldania.Agents.Models;
+using Aldania.Framework.Infrastructure.Shell;
+using Microsoft.Extensions.DependencyInjection;
+using ModelServer;
+
+namespace Aldania.Agents.Tests.Cli;
+
+[CollectionDefinition("cli")]
+public sealed class CliCollection : ICollectionFixture<CliHost>;
+
+/// <summary>The real claude and codex from node_modules/.bin against the stand-in model server; claude's settings go
+/// through the options' Environment, codex's CODEX_HOME (read by model discovery too) is set for the process.</summary>
+public sealed class CliHost : IAsyncLifetime, IAgentProviderConfiguration
+{
+    private ModelServerHost _server = null!;
+    private string? _savedCodexHome;
+    public string Root { get; } = Path.Combine(AppContext.BaseDirectory, "cli-" + Guid.NewGuid().ToString("N")[..8]);
+    public string Home => Path.Combine(Root, "home");
+    public string CodexHome => Path.Combine(Root, "codex");
+    public string Bin { get; private set; } = null!;
+    public ServiceProvider Services { get; private set; } = null!;
+    public IReadOnlyDictionary<string, string> Env { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "node_modules/.bin/claude"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')) ?? throw new InvalidOperationException("run npm ci");
+        Bin = Path.Combine(dir, "node_modules/.bin");
+        _server = await ModelServerHost.StartAsync(["--Models=standin-model,other-model"]);
+        var origin = _server.BaseAddress.ToString().TrimEnd('/');
+        Directory.CreateDirectory(Home);
+        Directory.CreateDirectory(CodexHome);
+        File.WriteAllText(Path.Combine(CodexHome, "config.toml"), $"""
+            model_provider = "standin"
+            model = "standin-model"
+            [model_providers.standin]
+            name = "Stand-in"
+            base_url = "{origin}/v1"
+            wire_api = "responses"
+            request_max_retries = 0
+            stream_max_retries = 0
+            [features]
+            plugins = false
+            remote_plugin = false
+            apps = false
+            """);
+        Env = new Dictionary<string, string>
+        {
+            ["HOME"] = Home, ["CODEX_HOME"] = CodexHome, ["ANTHROPIC_BASE_URL"] = origin, ["ANTHROPIC_API_KEY"] = "standin",
+            ["CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC"] = "1", ["DISABLE_TELEMETRY"] = "1", ["CLAUDE_CODE_MAX_RETRIES"] = "1",
+        };
+        _savedCodexHome = Environment.GetEnvironmentVariable("CODEX_HOME");
+        Environment.SetEnvironmentVariable("CODEX_HOME", CodexHome);
+        Services = new ServiceCollection().AddLogging()
+            .AddSingleton<IAgentProviderConfiguration>(this)
+            .AddSingleton<IShellExecutor, ProcessShellExecutor>()
+            .AddSingleton(new AgentMemoryOptions(Path.Combine(Root, "memory")))
+            .AddAldaniaAgents().BuildServiceProvider();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        await _server.DisposeAsync();
+        Environment.SetEnvironmentVariable("CODEX_HOME", _savedCodexHome);
+        Directory.Delete(Root, true);
+    }
+
+    public string NewWork() => Directory.CreateDirectory(Path.Combine(Root, "w" + Guid.NewGuid().ToString("N")[..8])).FullName;
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public Task<IAgentConversation> StartAsync(AgentModel model, string work, string? resume = null, IReadOnlyList<AgentEntry>? prior = null,
+        AgentMemoryScopes memory = AgentMemoryScopes.None, IReadOnlyList<Aldania.Agents.Mcp.AgentMcpServer>? mcp = null) =>
+        Get<IAgentConversationFactory>().StartAsync(new AgentConversationOptions(model, work, AgentPermissionMode.Default,
+            PriorEntries: prior, ResumeSessionId: resume, Memory: memory, Environment: Env, McpServers: mcp));
+
+    /// <summary>True when no process is left whose environment carries this conversation's tag.</summary>
+    public static bool NoneTagged(Guid id) => !Directory.GetDirectories("/proc").Any(d =>
+    {
+        try { return File.ReadAllText(Path.Combine(d, "environ")).Contains(AgentProcessTag.Of(id)); }
+        catch (Exception) { return false; }
+    });
+
+    Task<string?> IAgentProviderConfiguration.GetApiKeyAsync(AgentModelProvider provider, CancellationToken ct) => Task.FromResult<string?>(null);
+    Task<Uri> IAgentProviderConfiguration.GetLocalEndpointAsync(CancellationToken ct) => throw new AgentProviderNotConfiguredException(AgentModelProvider.Local);
+    Task<string?> IAgentProviderConfiguration.GetClaudeCliPathAsync(CancellationToken ct) => Task.FromResult<string?>(Path.Combine(Bin, "claude"));
+    Task<string?> IAgentProviderConfiguration.GetCodexCliPathAsync(CancellationToken ct) => Task.FromResult<string?>(Path.Combine(Bin, "codex"));
+}
+
+static class Conv
+{
+    /// <summary>Reads events until one matches; returns all read, the match last.</summary>
+    public static async Task<List<AgentConversationEvent>> UntilAsync(this IAgentConversation c, Func<AgentConversationEvent, bool> stop, int seconds = 60)
+    {
+        var seen = new List<AgentConversationEvent>();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        try { while (true) { seen.Add(await c.Events.ReadAsync(cts.Token)); if (stop(seen[^1])) return seen; } }
+        catch (Exception e) { throw new Xunit.Sdk.XunitException($"{e.GetType().Name} after: {string.Join("\n", seen)}"); }
+    }
+
+    public static Task<List<AgentConversationEvent>> TurnAsync(this IAgentConversation c) =>
+        c.UntilAsync(e => e is StatusChanged { Status: AgentConversationStatus.Idle or AgentConversationStatus.Errored or AgentConversationStatus.Ended });
+
+    public static async Task<List<AgentConversationEvent>> SayAsync(this IAgentConversation c, string text)
+    {
+        await c.SendAsync(text);
+        return await c.TurnAsync();
+    }
+}

@@ -50,4 +50,26 @@ public sealed class ConversationTests(ChatModelFixture fx)
         Assert.IsType<ConversationEnded>(rest[^1]);
         Assert.Equal(AgentConversationStatus.Ended, c.Status);
     }
+
+    [Fact]
+    public async Task Restored_conversation_continues_with_its_history()
+    {
+        using var dir = new TempDir();
+        await using var sp = fx.Services();
+        var factory = sp.GetRequiredService<IAgentConversationFactory>();
+        async Task<(IAgentConversation, long)> TurnAsync(IReadOnlyList<AgentEntry>? prior, string text)
+        {
+            var c = await factory.StartAsync(new(Chat.OpenAI, dir.Path, AgentPermissionMode.Default, PriorEntries: prior));
+            await c.SayAsync(text);
+            await c.StopAsync();
+            return (c, c.Usage.InputTokens);
+        }
+        var (first, _) = await TurnAsync(null, "first words");
+        var prior = first.Entries.Select(e => AgentEntryJson.Deserialize(AgentEntryJson.Serialize(e))).ToList();
+        var (_, fresh) = await TurnAsync(null, "next");
+        var (restored, withHistory) = await TurnAsync(prior, "next");
+
+        Assert.Equal(["first words", "Echo: first words", "next", "Echo: next"], restored.Entries.Select(e => e.Text));
+        Assert.Equal(5, withHistory - fresh);
+    }
 }

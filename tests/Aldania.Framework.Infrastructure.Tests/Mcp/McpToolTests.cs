@@ -1,0 +1,80 @@
+using System.Text.Json;
+using Aldania.Framework.Infrastructure.Mcp;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Aldania.Framework.Infrastructure.Tests.Mcp;
+
+public sealed class EchoInput
+{
+    [McpToolInput(Required = true, Description = "What to say.")]
+    public string Text { get; set; } = "";
+
+    public int Count { get; set; } = 1;
+
+    public bool? Loud { get; set; }
+}
+
+[McpTool(Name = "echo", Description = "Says it back.")]
+public sealed class EchoTool : IMcpTool<EchoInput>
+{
+    public async Task<McpToolResult> ExecuteAsync(EchoInput input, CancellationToken cancellationToken = default)
+    {
+        await Task.Delay(input.Count < 0 ? 5000 : 0, cancellationToken);
+        if (input.Text == "boom") throw new InvalidOperationException("It broke.");
+        var text = string.Concat(Enumerable.Repeat(input.Text, input.Count));
+        return input.Text.Length == 0 ? McpToolResult.Error("Nothing to say.") : McpToolResult.Text(input.Loud == true ? text.ToUpperInvariant() : text);
+    }
+}
+
+public class McpToolTests
+{
+    static (McpToolRegistry, McpToolInvoker) Host()
+    {
+        var services = new ServiceCollection().AddMcpTool<EchoTool>().BuildServiceProvider();
+        var registry = services.GetRequiredService<McpToolRegistry>();
+        foreach (var tool in services.GetRequiredService<McpToolLoader>().DiscoverTools(typeof(EchoTool).Assembly))
+            registry.RegisterTool(tool);
+        return (registry, services.GetRequiredService<McpToolInvoker>());
+    }
+
+    [Fact]
+    public void Loader_describes_tools_with_a_schema_from_the_input_type()
+    {
+        var (registry, _) = Host();
+        var echo = Assert.Single(registry.GetEnabledTools());
+        Assert.Equal(("echo", "Says it back.", typeof(EchoTool)), (echo.Name, echo.Description, echo.ToolType));
+        Assert.Equal("""{"type":"object","properties":{"text":{"type":"string","description":"What to say."},"count":{"type":"integer"},"loud":{"type":"boolean"}},"required":["text"]}""",
+            echo.InputSchema!.Value.GetRawText());
+        Assert.True(registry.HasTool("echo") && registry.IsToolEnabled("echo"));
+        Assert.False(registry.HasTool("Echo") || registry.IsToolEnabled("other"));
+        registry.RegisterTool(echo with { Description = "New." });
+        Assert.Equal("New.", Assert.Single(registry.GetEnabledTools()).Description);
+    }
+
+    [Theory]
+    [InlineData("""{"TEXT":"ab","count":2,"loud":true}""", false, "ABAB")]
+    [InlineData("""{"text":"hi"}""", false, "hi")]
+    [InlineData("null", true, "Nothing to say.")]
+    [InlineData("""{"text":"boom"}""", true, "It broke.")]
+    [InlineData("""{"text":"x","count":"many"}""", true, "count")]
+    [InlineData("[1]", true, "")]
+    public async Task Invoker_runs_the_tool_and_turns_failures_into_error_results(string arguments, bool isError, string text)
+    {
+        var (_, invoker) = Host();
+        var result = await invoker.InvokeAsync("echo", JsonDocument.Parse(arguments).RootElement, default);
+        Assert.Equal(isError, result.IsError);
+        Assert.Contains(text, Assert.IsType<McpTextContent>(Assert.Single(result.Content)).Text);
+    }
+
+    [Fact]
+    public async Task Unknown_tools_fail_and_cancellation_propagates()
+    {
+        var (_, invoker) = Host();
+        var unknown = await invoker.InvokeAsync("nope", default, default);
+        Assert.Equal(McpToolResult.Error("There is no tool named nope.").Content, unknown.Content);
+        Assert.True(unknown.IsError);
+        using var cancel = new CancellationTokenSource(50);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            invoker.InvokeAsync("echo", JsonDocument.Parse("""{"text":"a","count":-1}""").RootElement, cancel.Token));
+    }
+}

@@ -50,11 +50,13 @@ public sealed class RunCommandTests : IDisposable
     public async Task Stops_the_command_group_at_the_timeout()
     {
         var started = DateTime.UtcNow;
-        var output = await Run($"echo before; (sleep 30; touch {_dir.Path}/late) & sleep 30", timeout: 1);
+        var output = await Run("echo before; sleep 30 & echo $! > bg.pid; sleep 30", timeout: 1);
         Assert.Equal("before\nTimed out after 1 s and was stopped.", output);
         Assert.InRange(DateTime.UtcNow - started, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(8));
-        await Task.Delay(200);
-        Assert.False(File.Exists(Path.Combine(_dir.Path, "late")));
+        var stat = $"/proc/{File.ReadAllText(Path.Combine(_dir.Path, "bg.pid")).Trim()}/stat";
+        for (var i = 0; i < 50 && Alive(stat); i++) await Task.Delay(100);
+        Assert.False(Alive(stat), "the background sleep outlived the command");
+        static bool Alive(string stat) { try { return File.ReadAllText(stat).Split(' ')[2] != "Z"; } catch (IOException) { return false; } }
     }
 
     [Theory]

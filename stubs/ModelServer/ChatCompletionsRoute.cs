@@ -54,8 +54,8 @@ public static class ChatCompletionsRoute
             return;
         }
         object Delta(object delta, string? reason = null) => new { index = 0, delta, finish_reason = reason };
-        await sse.Send(null, Chunk([Delta(new { role = "assistant", content = "" })]));
-        if (calls is not null) await sse.Send(null, Chunk([Delta(new { tool_calls = calls })]));
+        // As OpenAI streams it: a call's first chunk carries the call and no empty text.
+        await sse.Send(null, Chunk([calls is null ? Delta(new { role = "assistant", content = "" }) : Delta(new { role = "assistant", tool_calls = calls })]));
         foreach (var piece in StandinModel.Pieces(reply.Text ?? ""))
             await sse.Send(null, Chunk([Delta(new { content = piece })]));
         await sse.Send(null, Chunk([Delta(new { }, finish)]));

@@ -37,6 +37,7 @@ public sealed class ToolTests(ChatModelFixture fx)
         await c.SayAsync(Write("d.txt"));
         Assert.Equal(AgentConversationStatus.Idle, c.Status);
         Assert.True(File.Exists(Path.Combine(dir.Path, "c.txt")) && File.Exists(Path.Combine(dir.Path, "d.txt")));
+        Assert.DoesNotContain(c.Entries, e => e.Role == AgentEntryRole.Assistant && e.ToolCallId is null && e.Text == "");
     }
 
     [Fact]

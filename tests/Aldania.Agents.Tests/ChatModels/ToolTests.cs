@@ -56,4 +56,33 @@ public sealed class ToolTests(ChatModelFixture fx)
         Assert.Contains("out-42", answer);
         Assert.Contains(new DirectoryInfo(dir.Path).Name, answer);
     }
+
+    [Fact]
+    public async Task Edited_input_runs_interrupt_refuses_a_waiting_call_and_shell_is_never_allowed_always()
+    {
+        using var dir = new TempDir();
+        await using var sp = fx.Services();
+        await using var c = (IChatClientConversation)await sp.GetRequiredService<IAgentConversationFactory>()
+            .StartAsync(new(Chat.OpenAI, dir.Path, AgentPermissionMode.Default));
+        await c.SayAsync(Write("a.txt"));
+        await c.RespondToApprovalAsync(c.PendingApproval!.RequestId, new(true, System.Text.Json.JsonDocument.Parse("""{"path":"e.txt","content":"edited"}""").RootElement));
+        await c.TurnAsync();
+        Assert.Equal("edited", File.ReadAllText(Path.Combine(dir.Path, "e.txt")));
+        Assert.False(File.Exists(Path.Combine(dir.Path, "a.txt")));
+
+        await c.SayAsync(Write("b.txt"));
+        await c.InterruptAsync();
+        await c.TurnAsync();
+        Assert.Equal((AgentConversationStatus.Idle, null), (c.Status, c.PendingApproval));
+        Assert.False(File.Exists(Path.Combine(dir.Path, "b.txt")));
+
+        const string Run = """call run_command {"command":"echo hi"}""";
+        await c.SayAsync(Run);
+        await c.AllowAlwaysAsync(c.PendingApproval!.RequestId);
+        await c.TurnAsync();
+        Assert.Contains("hi", c.Entries[^1].Text);
+        await c.SayAsync(Run);
+        Assert.Equal(AgentConversationStatus.WaitingForApproval, c.Status);
+        Assert.Empty(c.AlwaysAllowedTools);
+    }
 }

@@ -33,10 +33,13 @@ public sealed class ChatModelFixture : IAsyncLifetime
     }
 
     public ServiceProvider Services(Action<IServiceCollection>? more = null, params AgentModelProvider[] noKey)
+        => Services(new Uri(Server.BaseAddress, "v1/"), more, noKey);
+
+    public ServiceProvider Services(Uri local, Action<IServiceCollection>? more = null, params AgentModelProvider[] noKey)
     {
         var services = new ServiceCollection().AddLogging();
         services.AddSingleton<IShellExecutor, ProcessShellExecutor>();
-        services.AddSingleton<IAgentProviderConfiguration>(new Config(new Uri(Server.BaseAddress, "v1/"), noKey));
+        services.AddSingleton<IAgentProviderConfiguration>(new Config(local, noKey));
         more?.Invoke(services);
         return services.AddAldaniaAgents().BuildServiceProvider();
     }

@@ -24,4 +24,17 @@ public sealed class ModelTests(ChatModelFixture fx)
         Assert.Equal("The local model server does not list local-z.", resolution.Skipped[3].Message);
         Assert.All(resolution.Skipped, s => Assert.False(string.IsNullOrWhiteSpace(s.Message)));
     }
+
+    [Fact]
+    public async Task Unreachable_local_server_lists_nothing_is_skipped_and_fails_one_shots_as_unavailable()
+    {
+        Uri gone;
+        await using (var s = await ModelServer.ModelServerHost.StartAsync()) gone = new Uri(s.BaseAddress, "v1/");
+        await using var sp = fx.Services(gone);
+        Assert.Empty(await sp.GetRequiredService<ILocalModelDiscovery>().ListAsync());
+        var skip = Assert.Single((await sp.GetRequiredService<IAgentModelResolver>().ResolveAsync(AgentModelChain.Of(Chat.Local))).Skipped);
+        Assert.Equal("No local model server answered.", skip.Message);
+        var e = await Assert.ThrowsAsync<AgentOneShotException>(() => sp.GetRequiredService<ChatClientOneShot>().RunAsync(Chat.Local, new("hi"), default));
+        Assert.Equal(AgentOneShotFailure.Unavailable, e.Failure);
+    }
 }

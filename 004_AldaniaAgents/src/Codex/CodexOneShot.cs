@@ -195,7 +195,6 @@ internal sealed class CodexOneShot
             model = CodexConversationFactory.ModelId(model),
             approvalPolicy = "never",
             sandbox = "read-only",
-            experimentalRawEvents = true,
             developerInstructions = Instructions(request),
         };
 

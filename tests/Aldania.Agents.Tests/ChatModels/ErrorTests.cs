@@ -24,7 +24,7 @@ public sealed class ErrorTests(ChatModelFixture fx)
         await c.UntilAsync(e => e is EntryAdded { Entry.Role: AgentEntryRole.System }, 30);
         if (retried)
         {
-            Assert.Matches(@"\. Retrying in \d+ s \(retry 1 of 8\)\.$", c.Entries[^1].Text);
+            Assert.Matches((status == 429 ? $"^Rate limited by {provider}" : $"^{provider} reported a server error") + @"\. Retrying in \d+ s \(retry 1 of 8\)\.$", c.Entries[^1].Text);
             Assert.Equal(AgentConversationStatus.Working, c.Status);
             await c.UntilAsync(e => e is EntryReplaced { Entry.Text: var t } && t.Contains("(retry 2 of 8)"), 30);
             await c.InterruptAsync();

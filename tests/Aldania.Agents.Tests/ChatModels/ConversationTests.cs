@@ -57,19 +57,20 @@ public sealed class ConversationTests(ChatModelFixture fx)
         using var dir = new TempDir();
         await using var sp = fx.Services();
         var factory = sp.GetRequiredService<IAgentConversationFactory>();
-        async Task<(IAgentConversation, long)> TurnAsync(IReadOnlyList<AgentEntry>? prior, string text)
+        async Task<(IAgentConversation, long)> TurnAsync(AgentModel model, IReadOnlyList<AgentEntry>? prior, params string[] texts)
         {
-            var c = await factory.StartAsync(new(Chat.OpenAI, dir.Path, AgentPermissionMode.Default, PriorEntries: prior));
-            await c.SayAsync(text);
+            var c = await factory.StartAsync(new(model, dir.Path, AgentPermissionMode.Auto, PriorEntries: prior));
+            foreach (var text in texts) await c.SayAsync(text);
             await c.StopAsync();
             return (c, c.Usage.InputTokens);
         }
-        var (first, _) = await TurnAsync(null, "first words");
+        var (first, _) = await TurnAsync(Chat.Local, null, """call write_file {"path":"a.txt","content":"x"}""", "first words");
         var prior = first.Entries.Select(e => AgentEntryJson.Deserialize(AgentEntryJson.Serialize(e))).ToList();
-        var (_, fresh) = await TurnAsync(null, "next");
-        var (restored, withHistory) = await TurnAsync(prior, "next");
+        var (_, fresh) = await TurnAsync(Chat.Anthropic, null, "next");
+        var (restored, withHistory) = await TurnAsync(Chat.Anthropic, prior, "next");
 
-        Assert.Equal(["first words", "Echo: first words", "next", "Echo: next"], restored.Entries.Select(e => e.Text));
-        Assert.Equal(5, withHistory - fresh);
+        Assert.Equal([.. first.Entries.Select(e => e.Text), "next", "Echo: next"], restored.Entries.Select(e => e.Text));
+        static int Words(string? s) => s?.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length ?? 0;
+        Assert.Equal(prior.Sum(e => Words(e.Text) + e.Contents.OfType<FunctionResultContent>().Sum(r => Words(r.Result?.ToString()))), withHistory - fresh);
     }
 }

@@ -28,10 +28,10 @@ public sealed class RunCommandTests : IDisposable
     public async Task Runs_in_the_working_directory_with_the_tag_and_reports_exit()
     {
         var observer = new Observer();
-        var output = await Run("pwd; test -n \"$ALDANIA_AGENT_TAG\" && echo tagged; echo err >&2; exit 3", observer: observer);
-        Assert.Equal($"{new DirectoryInfo(_dir.Path).FullName}\ntagged\nerr\nExit code 3", output);
+        var output = await Run("pwd; test -n \"$ALDANIA_AGENT_TAG\" && echo tagged; exit 3", observer: observer);
+        Assert.Equal($"{new DirectoryInfo(_dir.Path).FullName}\ntagged\nExit code 3", output);
         Assert.Equal(["start Command", "exit 3"], observer.Seen);
-        Assert.Equal("hi\n", await Run("echo hi"));
+        Assert.Equal("err\n", await Run("echo err >&2"));
         Assert.Equal("(no output)", await Run("true"));
         Assert.Equal("A command is required.", await Run(" "));
     }

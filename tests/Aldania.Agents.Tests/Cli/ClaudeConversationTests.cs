@@ -84,3 +84,33 @@ public sealed class ClaudeConversationTests(CliHost cli)
         Assert.True(CliHost.NoneTagged(resumed.Id));
     }
 }
+
+[Collection("cli")]
+public sealed class ClaudeTranscriptTests(CliHost cli)
+{
+    [Fact(Timeout = 120_000)]
+    public async Task Resumed_claude_conversation_shows_the_transcript_entries()
+    {
+        var work = cli.NewWork();
+        string session;
+        PendingApproval ask;
+        await using (var c = await cli.StartAsync(AgentModels.ClaudeCode.Default, work))
+        {
+            await c.SayAsync("first words");
+            await c.SendAsync("call Bash {\"command\": \"touch made.txt\"}");
+            ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
+            await c.TurnAsync();
+            session = c.SessionId;
+        }
+
+        var reader = new ClaudeTranscriptReader(cli.Get<Microsoft.Extensions.Logging.ILogger<ClaudeTranscriptReader>>(), cli.Home);
+        var prior = ClaudeCode.ClaudeTranscriptEntries.ToEntries(await reader.ReadAsync(work, session, 50));
+        await using var resumed = await cli.StartAsync(AgentModels.ClaudeCode.Default, work, resume: session, prior: prior);
+        Assert.Equal(prior, resumed.Entries);
+        Assert.Equal(["first words", "Echo: first words"], resumed.Entries.Take(2).Select(e => e.Text));
+        Assert.Contains(resumed.Entries, e => e.Role == AgentEntryRole.Assistant && e.Contents.OfType<Microsoft.Extensions.AI.FunctionCallContent>().Any(f => f.Name == "Bash" && f.CallId == ask.ToolCall.CallId));
+        await resumed.SayAsync("and more");
+        Assert.Equal((session, "Echo: and more"), (resumed.SessionId, resumed.Entries[^2].Text));
+    }
+}

@@ -46,7 +46,7 @@ public sealed class ToolTests(ChatModelFixture fx)
         using var dir = new TempDir();
         await using var sp = fx.Services();
         await using var c = await sp.GetRequiredService<IAgentConversationFactory>()
-            .StartAsync(new(Chat.Local, dir.Path, AgentPermissionMode.Auto));
+            .StartAsync(new(Chat.OpenAI, dir.Path, AgentPermissionMode.Auto));
         var events = await c.SayAsync("""call run_command {"command":"echo out-$((6*7)); pwd"}""");
 
         Assert.Contains(events, e => e is ProcessStarted { Process.Role: AgentProcessRole.Command });

@@ -36,6 +36,8 @@ public sealed class OneShotTests(ChatModelFixture fx)
         var skipped = Assert.Single(result.Attempts);
         Assert.Equal((Chat.Anthropic, AgentOneShotFailure.NotConfigured), (skipped.Model, skipped.Failure));
 
+        var exhausted = await Assert.ThrowsAsync<AgentChainExhaustedException>(() => oneShot.RunAsync(AgentModelChain.Of(Chat.Anthropic), new AgentOneShotRequest("hi")));
+        Assert.Equal(AgentOneShotFailure.NotConfigured, Assert.Single(exhausted.Attempts).Failure);
         var e = await Assert.ThrowsAsync<AgentOneShotException>(() => oneShot.RunAsync(Chat.OpenAI,
             new AgentOneShotRequest<Person>(new(Ask), [Guardrail.Require<Person>(p => p.Age > 40, "must be over 40")])));
         Assert.Equal(AgentOneShotFailure.GuardrailRejected, e.Failure);

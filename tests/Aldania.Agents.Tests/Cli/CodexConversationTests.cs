@@ -45,7 +45,7 @@ public sealed class CodexConversationTests(CliHost cli)
             await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
             await c.SendAsync("steered");
             await c.TurnAsync();
-            Assert.Equal("Echo: steered", c.Entries[^2].Text);
+            Assert.Equal(("Echo: steered", 4), (c.Entries[^2].Text, c.Usage.Turns));
 
             ask = await AskAsync(c, "sleep 30");
             await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));

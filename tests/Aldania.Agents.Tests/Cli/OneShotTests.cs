@@ -10,9 +10,9 @@ public sealed class OneShotTests(CliHost cli)
     public sealed record Pair(string Name, int Count);
 
     [Theory(Timeout = 120_000)]
-    [InlineData(AgentModelProvider.ClaudeCode)]
-    [InlineData(AgentModelProvider.Codex)]
-    public async Task One_shots_answer_text_and_typed(AgentModelProvider provider)
+    [InlineData(AgentModelProvider.ClaudeCode, "Read {\"file_path\": \"{0}/note.txt\"}")]
+    [InlineData(AgentModelProvider.Codex, "exec_command {\"cmd\": \"cat {0}/note.txt\"}")]
+    public async Task One_shots_answer_text_typed_with_read_only_tools_and_report_model_errors(AgentModelProvider provider, string call)
     {
         var model = AgentModels.DefaultFor(provider);
         var shot = cli.Get<IAgentOneShot>();
@@ -23,6 +23,16 @@ public sealed class OneShotTests(CliHost cli)
         var typed = await shot.RunAsync(model, new AgentOneShotRequest<Pair>(
             new AgentOneShotRequest("Answer with {\"name\": \"tea\", \"count\": 3}", Environment: cli.Env)));
         Assert.Equal((new Pair("tea", 3), 0), (typed.Value, typed.Regenerations));
+
+        var work = cli.NewWork();
+        File.WriteAllText(Path.Combine(work, "note.txt"), "kept-note");
+        var read = await shot.RunAsync(model, new AgentOneShotRequest("call " + call.Replace("{0}", work), WorkingDirectory: work,
+            Tools: AgentToolAccess.ReadOnly, Environment: cli.Env));
+        Assert.Contains("kept-note", read.Text);
+
+        var failed = await Assert.ThrowsAsync<AgentOneShotException>(() => shot.RunAsync(model, new AgentOneShotRequest("status 400", Environment: cli.Env)));
+        Assert.Equal(AgentOneShotFailure.ProviderError, failed.Failure);
+        Assert.Contains("status 400 asked for", failed.Message);
     }
 
     [Fact(Timeout = 60_000)]

@@ -45,6 +45,17 @@ public sealed class ClaudeConversationTests(CliHost cli)
             Assert.Contains("not on my watch", c.Entries[^2].Text);
             Assert.False(File.Exists(Path.Combine(work, "denied.txt")));
 
+            Assert.Contains("status 400 asked for", Assert.IsType<StatusChanged>((await c.SayAsync("status 400"))[^1]).Error);
+            Assert.Equal(AgentConversationStatus.Errored, c.Status);
+            await c.SendAsync("call AskUserQuestion {\"questions\": [{\"question\": \"Tea?\", \"header\": \"Drink\", \"multiSelect\": false, \"options\": [{\"label\": \"Yes\", \"description\": \"y\"}, {\"label\": \"No\", \"description\": \"n\"}]}]}");
+            var q = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+            Assert.True(q.IsQuestion);
+            var answered = System.Text.Json.Nodes.JsonNode.Parse(q.Input.GetRawText())!;
+            answered["answers"] = new System.Text.Json.Nodes.JsonObject { ["Tea?"] = "Yes" };
+            await c.RespondToApprovalAsync(q.RequestId, new ApprovalDecision(true, System.Text.Json.JsonSerializer.SerializeToElement(answered)));
+            await c.TurnAsync();
+            Assert.Contains("\"Tea?\"=\"Yes\"", c.Entries[^2].Text);
+
             await c.SetPermissionModeAsync(AgentPermissionMode.AcceptEdits);
             await c.SetModelAsync(AgentModels.ClaudeCode.Sonnet5);
             var file = Path.Combine(work, "edit.txt");

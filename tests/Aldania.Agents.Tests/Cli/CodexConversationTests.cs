@@ -27,6 +27,8 @@ public sealed class CodexConversationTests(CliHost cli)
             Assert.Equal("Echo: hello there", c.Entries.Single(e => e.Role == AgentEntryRole.Assistant).Text);
             Assert.True(c.Usage is { InputTokens: > 0, OutputTokens: 3, Turns: 1 }, c.Usage.ToString());
             thread = c.SessionId;
+            Assert.Contains("status 400 asked for", Assert.IsType<StatusChanged>((await c.SayAsync("status 400"))[^1]).Error);
+            Assert.Equal(AgentConversationStatus.Errored, c.Status);
 
             var ask = await AskAsync(c, "touch allowed.txt; echo from-shell");
             await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));

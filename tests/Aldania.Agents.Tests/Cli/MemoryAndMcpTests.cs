@@ -38,7 +38,11 @@ public sealed class MemoryAndMcpTests(CliHost cli)
             for (var i = 0; i < 100 && Logs().Length < 2; i++) await Task.Delay(100);
             Assert.Equal(["mcp-logs-broken", "mcp-logs-web"], Logs().Select(Path.GetFileName).Order());
         }
-        await using (var c = await cli.StartAsync(AgentModels.Codex.Default, work, mcp: servers))
+        // Strict: a server of codex's own configuration is turned off, only the given ones start.
+        var home = Directory.CreateDirectory(Path.Combine(cli.Root, "codex-strict")).FullName;
+        File.WriteAllText(home + "/config.toml", File.ReadAllText(cli.CodexHome + "/config.toml") + "\n[mcp_servers.own]\ncommand = \"/nonexistent/own\"\n");
+        await using (var c = await cli.Get<IAgentConversationFactory>().StartAsync(new(AgentModels.Codex.Default, work, AgentPermissionMode.Default,
+            Environment: new Dictionary<string, string>(cli.Env) { ["CODEX_HOME"] = home }, McpServers: servers, StrictMcpConfig: true)))
         {
             await c.SayAsync("hi");
             string[] Failed() => c.Entries.Select(e => e.Text).Where(t => t.StartsWith("The MCP server ")).Select(t => t.Split(' ')[3]).Order().ToArray();

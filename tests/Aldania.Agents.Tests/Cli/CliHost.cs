@@ -29,7 +29,7 @@ public sealed class CliHost : IAsyncLifetime, IAgentProviderConfiguration
         var dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "node_modules/.bin/claude"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')) ?? throw new InvalidOperationException("run npm ci");
         Bin = Path.Combine(dir, "node_modules/.bin");
-        _server = await ModelServerHost.StartAsync(["--Models=standin-model,other-model"]);
+        _server = await ModelServerHost.StartAsync();
         var origin = _server.BaseAddress.ToString().TrimEnd('/');
         Directory.CreateDirectory(Home);
         Directory.CreateDirectory(CodexHome);

@@ -67,6 +67,7 @@ public sealed class ClaudeConversationTests(CliHost cli)
             Assert.Contains("\"model\":\"claude-sonnet-5\"", File.ReadAllText(transcript));
 
             await c.SetPermissionModeAsync(AgentPermissionMode.Default);
+            await c.SetModelAsync(AgentModels.ClaudeCode.Default);
             ask = await AskAsync(c, "timeout 30 tail -f /dev/null");
             await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
             await Task.Delay(1000);

@@ -15,6 +15,7 @@ public sealed class MemoryAndMcpTests(CliHost cli)
         var work = cli.NewWork();
         await using (var c = await cli.StartAsync(AgentModels.ClaudeCode.Default, work, memory: AgentMemoryScopes.User))
         {
+            await c.SayAsync("hi"); // the process is past its start, so its command line is readable
             var args = File.ReadAllText($"/proc/{c.Processes[0].ProcessId}/cmdline").Split('\0');
             Assert.Contains("The person drinks green tea.", args[Array.IndexOf(args, "--append-system-prompt") + 1]);
         }

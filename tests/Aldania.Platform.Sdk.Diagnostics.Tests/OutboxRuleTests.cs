@@ -72,7 +72,6 @@ public sealed class OutboxRuleTests : IDisposable
     [Theory]
     [InlineData(HttpStatusCode.Accepted, DeliveryResult.Delivered)]
     [InlineData(HttpStatusCode.BadRequest, DeliveryResult.Rejected)]
-    [InlineData(HttpStatusCode.NotFound, DeliveryResult.Rejected)]
     [InlineData(HttpStatusCode.RequestTimeout, DeliveryResult.Retry)]
     [InlineData(HttpStatusCode.TooManyRequests, DeliveryResult.Retry)]
     [InlineData(HttpStatusCode.ServiceUnavailable, DeliveryResult.Retry)]

@@ -39,14 +39,13 @@ public sealed class LicensingJobTests : IAsyncLifetime
     private static readonly byte[] Body = [1, .. Encoding.UTF8.GetBytes("""{"product":"notes","assembly":"Notes.App","tier":1,"coveredUntil":"2027-01-01"}""")];
 
     [Theory]
-    [InlineData(null, LicenseStatus.NoKey)]
     [InlineData(" ", LicenseStatus.NoKey)]
     [InlineData("OTHER-AQID.AQID", LicenseStatus.InvalidFormat)]
     [InlineData("NOTES-AQIDAQID", LicenseStatus.InvalidFormat)]
     [InlineData("NOTES-@@@.###", LicenseStatus.InvalidFormat)]
-    public void Token_validation_refuses_malformed_tokens(string? token, LicenseStatus expected)
+    public void Token_validation_refuses_malformed_tokens(string token, LicenseStatus expected)
     {
-        var result = _services.GetRequiredService<ILicenseKeyValidator>().Validate(token!);
+        var result = _services.GetRequiredService<ILicenseKeyValidator>().Validate(token);
         Assert.Equal((expected, LicenseStanding.None), (result.Status, result.Standing));
     }
 

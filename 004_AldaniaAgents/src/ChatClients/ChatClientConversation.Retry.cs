@@ -24,6 +24,7 @@ internal sealed partial class ChatClientConversation
             _history.Add(new ChatMessage(ChatRole.Tool, [.. results.Where(result =>
                 calls.Any(call => call.CallId == result.CallId))]));
             CloseText();
+            _rollbackTo = _history.Count;
         }
         else
         {
@@ -32,8 +33,6 @@ internal sealed partial class ChatClientConversation
         }
 
         DiscardQueuedApprovals();
-        if (calls.Count > 0)
-            _rollbackTo = _history.Count;
 
         return calls.Count > 0;
     }

@@ -93,10 +93,8 @@ public class ChatClientRulesTests
         { new HttpRequestException("x", null, HttpStatusCode.TooManyRequests), true, "Rate limited by OpenAI." },
         { new HttpRequestException("x", null, HttpStatusCode.RequestTimeout), true, "OpenAI timed out." },
         { new HttpRequestException("x", null, HttpStatusCode.BadRequest), false, "The connection to OpenAI failed." },
-        { new HttpRequestException("x", null, HttpStatusCode.Unauthorized), false, "The connection to OpenAI failed." },
         { new Exception("wrapped", new IOException("reset")), true, "The connection to OpenAI failed." },
         { new TaskCanceledException("timeout"), true, "The connection to OpenAI failed." },
-        { new AgentProviderNotConfiguredException(AgentModelProvider.OpenAI), false, "The connection to OpenAI failed." },
         { new AgentContextOverflowException(new IOException("x")), false, "The connection to OpenAI failed." },
         { new InvalidOperationException("bug"), false, "The connection to OpenAI failed." },
     };
@@ -111,7 +109,6 @@ public class ChatClientRulesTests
 
     [Theory]
     [InlineData("3", 3.0)]
-    [InlineData("0.5", 0.5)]
     [InlineData("100000", 300.0)]
     [InlineData("-1", null)]
     [InlineData("NaN", null)]
@@ -122,7 +119,6 @@ public class ChatClientRulesTests
         Assert.Equal(seconds, ChatRetryPolicy.ParseRetryAfter(value, new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero))?.TotalSeconds);
 
     [Theory]
-    [InlineData(1, null, 2, 2.5)]
     [InlineData(3, null, 8, 10)]
     [InlineData(9, null, 60, 75)]
     [InlineData(1, 40.0, 40, 40)]

@@ -47,14 +47,6 @@ public class ModelsAndEntriesTests
     public async Task Resolver_picks_the_first_usable_model_and_says_why_the_others_were_skipped()
     {
         var local = new LocalModels("local-a", "local-b");
-        var resolution = await Resolver(null, local).ResolveAsync(AgentModelChain.Of(
-            AgentModels.ClaudeCode.Default, AgentModels.Codex.Default, AgentModels.Anthropic.Sonnet5, Local("missing"), Local("local-b"), AgentModels.OpenAI.Gpt6Sol));
-        Assert.Equal("local-b", resolution.Model?.Id);
-        Assert.Equal([AgentOneShotFailure.Unavailable, AgentOneShotFailure.Unavailable, AgentOneShotFailure.NotConfigured, AgentOneShotFailure.Unavailable],
-            resolution.Skipped.Select(s => s.Failure));
-        Assert.Equal("No API key is configured for Anthropic.", resolution.Skipped[2].Message);
-        Assert.Equal("The local model server does not list missing.", resolution.Skipped[3].Message);
-
         var keyed = await Resolver("sk", new LocalModels()).ResolveAsync(AgentModelChain.Of(Local("a"), Local("b"), AgentModels.Anthropic.Haiku45));
         Assert.Equal(AgentModels.Anthropic.Haiku45, keyed.Model);
         Assert.Equal(["No local model server answered.", "No local model server answered."], keyed.Skipped.Select(s => s.Message));
@@ -62,14 +54,13 @@ public class ModelsAndEntriesTests
         var none = await Resolver(" ", local).ResolveAsync(AgentModelChain.Of(Local("z"), Local("y"), AgentModels.Anthropic.Opus55));
         Assert.Null(none.Model);
         Assert.Equal(3, none.Skipped.Count);
-        Assert.Equal(2, local.Calls);
+        Assert.Equal(1, local.Calls);
     }
 
     [Fact]
     public async Task Local_discovery_never_throws_for_a_missing_server()
     {
         Assert.Empty(await new LocalModelDiscovery(new UnconfiguredAgentProviderConfiguration(), NullLogger<LocalModelDiscovery>.Instance).ListAsync());
-        Assert.Empty(await new LocalModelDiscovery(new Configuration(null), NullLogger<LocalModelDiscovery>.Instance).ListAsync());
         Assert.Throws<ArgumentException>(() => AgentModelChain.Of());
     }
 

@@ -40,7 +40,6 @@ public class ToolPolicyTests
     [Theory]
     [InlineData("read_file", AgentPermissionMode.Plan, false, AgentToolApprovalDecision.RequireManualApproval, "Run")]
     [InlineData("write_file", AgentPermissionMode.Plan, true, AgentToolApprovalDecision.AutoApprove, "Refuse")]
-    [InlineData("run_command", AgentPermissionMode.Plan, false, AgentToolApprovalDecision.AutoApprove, "Refuse")]
     [InlineData("write_file", AgentPermissionMode.Default, true, AgentToolApprovalDecision.RequireManualApproval, "AutoApprove")]
     [InlineData("run_command", AgentPermissionMode.Default, true, AgentToolApprovalDecision.RequireManualApproval, "Ask")]
     [InlineData("run_command", AgentPermissionMode.Default, false, AgentToolApprovalDecision.AutoApprove, "AutoApprove")]

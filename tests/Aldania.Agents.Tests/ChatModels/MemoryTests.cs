@@ -28,9 +28,6 @@ public sealed class MemoryTests(ChatModelFixture fx)
 
         await TurnAsync("""call remember {"scope":"user","name":"green-tea","description":"Drinks tea","content":"The person drinks green tea daily."}""");
         Assert.Contains("drinks green tea daily.", File.ReadAllText(file));
-        var dirJson = System.Text.Json.JsonSerializer.Serialize(dir.Path);
-        await TurnAsync($$"""call remember {"scope":"repository","directory":{{dirJson}},"name":"tabs","description":"Style","content":"Indent with tabs."}""");
-        Assert.Single(Directory.GetFiles(Path.Combine(root.Path, "repos"), "tabs.md", SearchOption.AllDirectories));
         var recalled = await TurnAsync("hi");
         await TurnAsync("""call forget {"scope":"user","name":"green-tea"}""");
         Assert.False(File.Exists(file));

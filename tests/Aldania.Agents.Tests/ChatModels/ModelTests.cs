@@ -21,6 +21,7 @@ public sealed class ModelTests(ChatModelFixture fx)
         Assert.Equal("local-b", resolution.Model?.Id);
         Assert.Equal([AgentOneShotFailure.Unavailable, AgentOneShotFailure.Unavailable, AgentOneShotFailure.NotConfigured, AgentOneShotFailure.Unavailable],
             resolution.Skipped.Select(s => s.Failure));
+        Assert.Equal("No API key is configured for Anthropic.", resolution.Skipped[2].Message);
         Assert.Equal("The local model server does not list local-z.", resolution.Skipped[3].Message);
         Assert.All(resolution.Skipped, s => Assert.False(string.IsNullOrWhiteSpace(s.Message)));
     }

@@ -9,9 +9,8 @@ public sealed class ClaudeConversationTests(CliHost cli)
 {
     private static async Task<PendingApproval> AskAsync(IAgentConversation c, string command)
     {
-        await c.SendAsync($"call Bash {{\"command\": \"{command}\"}}");
-        var ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
-        Assert.Equal((AgentConversationStatus.WaitingForApproval, "Bash"), (c.Status, ask.ToolCall.Name));
+        var ask = await c.AskAsync($"call Bash {{\"command\": \"{command}\"}}");
+        Assert.Equal("Bash", ask.ToolCall.Name);
         return ask;
     }
 
@@ -47,8 +46,7 @@ public sealed class ClaudeConversationTests(CliHost cli)
 
             Assert.Contains("status 400 asked for", Assert.IsType<StatusChanged>((await c.SayAsync("status 400"))[^1]).Error);
             Assert.Equal(AgentConversationStatus.Errored, c.Status);
-            await c.SendAsync("call AskUserQuestion {\"questions\": [{\"question\": \"Tea?\", \"header\": \"Drink\", \"multiSelect\": false, \"options\": [{\"label\": \"Yes\", \"description\": \"y\"}, {\"label\": \"No\", \"description\": \"n\"}]}]}");
-            var q = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+            var q = await c.AskAsync("call AskUserQuestion {\"questions\": [{\"question\": \"Tea?\", \"header\": \"Drink\", \"multiSelect\": false, \"options\": [{\"label\": \"Yes\", \"description\": \"y\"}, {\"label\": \"No\", \"description\": \"n\"}]}]}");
             Assert.True(q.IsQuestion);
             var answered = System.Text.Json.Nodes.JsonNode.Parse(q.Input.GetRawText())!;
             answered["answers"] = new System.Text.Json.Nodes.JsonObject { ["Tea?"] = "Yes" };
@@ -68,22 +66,11 @@ public sealed class ClaudeConversationTests(CliHost cli)
 
             await c.SetPermissionModeAsync(AgentPermissionMode.Default);
             await c.SetModelAsync(AgentModels.ClaudeCode.Default);
-            ask = await AskAsync(c, "timeout 30 tail -f /dev/null");
-            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
-            await Task.Delay(1000);
-            var started = DateTime.UtcNow;
-            await c.InterruptAsync();
-            await c.TurnAsync();
-            Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
-            Assert.Equal(AgentConversationStatus.Idle, c.Status);
+            await c.InterruptRunningAsync(await AskAsync(c, "timeout 30 tail -f /dev/null"));
             await c.SayAsync("still here");
             Assert.Equal(AgentConversationStatus.Idle, c.Status);
 
-            await c.StopAsync();
-            var end = (ConversationEnded)(await c.UntilAsync(e => e is ConversationEnded))[^1];
-            Assert.True(end.Stopped);
-            Assert.Equal(AgentConversationStatus.Ended, c.Status);
-            Assert.True(CliHost.NoneTagged(c.Id));
+            await c.StopEndsAsync();
         }
 
         var resumed = await cli.StartAsync(AgentModels.ClaudeCode.Default, work, resume: session);
@@ -109,8 +96,7 @@ public sealed class ClaudeTranscriptTests(CliHost cli)
         await using (var c = await cli.StartAsync(AgentModels.ClaudeCode.Default, work))
         {
             await c.SayAsync("first words");
-            await c.SendAsync("call Bash {\"command\": \"touch made.txt\"}");
-            ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+            ask = await c.AskAsync("call Bash {\"command\": \"touch made.txt\"}");
             await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
             await c.TurnAsync();
             session = c.SessionId;

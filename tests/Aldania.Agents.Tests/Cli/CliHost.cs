@@ -110,4 +110,32 @@ static class Conv
         await c.SendAsync(text);
         return await c.TurnAsync();
     }
+
+    public static async Task<PendingApproval> AskAsync(this IAgentConversation c, string text)
+    {
+        await c.SendAsync(text);
+        var ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
+        Assert.Equal(AgentConversationStatus.WaitingForApproval, c.Status);
+        return ask;
+    }
+
+    /// <summary>Allows the asked command, interrupts it a second later and checks the turn ends Idle soon.</summary>
+    public static async Task InterruptRunningAsync(this IAgentConversation c, PendingApproval ask)
+    {
+        await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
+        await Task.Delay(1000);
+        var started = DateTime.UtcNow;
+        await c.InterruptAsync();
+        await c.TurnAsync();
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
+        Assert.Equal(AgentConversationStatus.Idle, c.Status);
+    }
+
+    public static async Task StopEndsAsync(this IAgentConversation c)
+    {
+        await c.StopAsync();
+        Assert.True(((ConversationEnded)(await c.UntilAsync(e => e is ConversationEnded))[^1]).Stopped);
+        Assert.Equal(AgentConversationStatus.Ended, c.Status);
+        Assert.True(CliHost.NoneTagged(c.Id));
+    }
 }

@@ -8,9 +8,8 @@ public sealed class CodexConversationTests(CliHost cli)
 {
     private static async Task<PendingApproval> AskAsync(IAgentConversation c, string command)
     {
-        await c.SendAsync($"call exec_command {{\"cmd\": \"{command}\"}}");
-        var ask = ((ApprovalRequested)(await c.UntilAsync(e => e is ApprovalRequested))[^1]).Approval;
-        Assert.Equal((AgentConversationStatus.WaitingForApproval, command), (c.Status, ask.Tool.Command));
+        var ask = await c.AskAsync($"call exec_command {{\"cmd\": \"{command}\"}}");
+        Assert.Equal(command, ask.Tool.Command);
         return ask;
     }
 
@@ -49,21 +48,11 @@ public sealed class CodexConversationTests(CliHost cli)
             await c.TurnAsync();
             Assert.Equal(("Echo: steered", 4), (c.Entries[^2].Text, c.Usage.Turns));
 
-            ask = await AskAsync(c, "sleep 30");
-            await c.RespondToApprovalAsync(ask.RequestId, new ApprovalDecision(true));
-            await Task.Delay(1000);
-            var started = DateTime.UtcNow;
-            await c.InterruptAsync();
-            await c.TurnAsync();
-            Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(15));
-            Assert.Equal(AgentConversationStatus.Idle, c.Status);
+            await c.InterruptRunningAsync(await AskAsync(c, "sleep 30"));
             await c.SayAsync("still here");
             Assert.Equal("Echo: still here", c.Entries[^2].Text);
 
-            await c.StopAsync();
-            Assert.True(((ConversationEnded)(await c.UntilAsync(e => e is ConversationEnded))[^1]).Stopped);
-            Assert.Equal(AgentConversationStatus.Ended, c.Status);
-            Assert.True(CliHost.NoneTagged(c.Id));
+            await c.StopEndsAsync();
         }
 
         var resumed = await cli.StartAsync(AgentModels.Codex.Default, work, resume: thread);

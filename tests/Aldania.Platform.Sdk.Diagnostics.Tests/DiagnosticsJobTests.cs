@@ -6,6 +6,7 @@ using Aldania.Platform.Sdk.Diagnostics.Models;
 using Hermes.Contracts.Diagnostics;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -106,7 +107,7 @@ public sealed class DiagnosticsJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Logged_error_waits_in_outbox_while_server_is_down()
+    public async Task Logged_error_waits_in_outbox_while_server_is_down_and_host_start_delivers_it()
     {
         await using (var offline = Services(ClosedPortUrl()))
         {
@@ -114,6 +115,8 @@ public sealed class DiagnosticsJobTests : IAsyncLifetime
             Assert.True(await Eventually(() => Files(Outbox("errors")).Length == 1));
         }
         await using var online = Services(Url);
+        await Assert.Single(online.GetServices<IHostedService>()).StartAsync(default);
+        Assert.True(await Eventually(() => Files(Received("errors")).Length == 1));
         Assert.True(await online.GetRequiredKeyedService<Outbox.ReportChannel>("errors").DeliverPendingAsync());
         Assert.Contains("\"message\":\"down\"", File.ReadAllText(Assert.Single(Files(Received("errors")))));
     }

@@ -8,7 +8,6 @@ function fit(textarea) {
 }
 
 export function attach(textarea, dotNetRef) {
-    if (!textarea || handlers.has(textarea)) return;
     const keydown = event => {
         if (event.key === "Enter" && !event.shiftKey && !event.isComposing) {
             event.preventDefault();
@@ -24,11 +23,11 @@ export function attach(textarea, dotNetRef) {
 
 // Re-measures only: it runs after every change of the bound value and never touches the text or caret.
 export function reset(textarea) {
-    if (textarea) fit(textarea);
+    fit(textarea);
 }
 
 export function detach(textarea) {
-    const h = textarea && handlers.get(textarea);
+    const h = handlers.get(textarea);
     if (!h) return;
     textarea.removeEventListener("keydown", h.keydown);
     textarea.removeEventListener("input", h.input);

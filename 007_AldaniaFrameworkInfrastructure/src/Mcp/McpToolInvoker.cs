@@ -21,10 +21,7 @@ public sealed class McpToolInvoker(McpToolRegistry registry, IServiceProvider se
 
         try
         {
-            var input = arguments.ValueKind is JsonValueKind.Undefined or JsonValueKind.Null
-                ? null
-                : arguments.Deserialize(inputType, InputOptions);
-            input ??= Activator.CreateInstance(inputType);
+            var input = arguments.Deserialize(inputType, InputOptions);
             var tool = services.GetRequiredService(descriptor.ToolType);
             var execute = typeof(IMcpTool<>).MakeGenericType(inputType).GetMethod(nameof(IMcpTool<object>.ExecuteAsync))!;
             return await (Task<McpToolResult>)execute.Invoke(tool, BindingFlags.DoNotWrapExceptions, null, [input, ct], null)!;

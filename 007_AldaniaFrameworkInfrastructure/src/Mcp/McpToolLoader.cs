@@ -6,7 +6,7 @@ namespace Aldania.Framework.Infrastructure.Mcp;
 
 /// <summary>
 /// Finds the <see cref="McpToolAttribute"/> classes of an assembly and describes them, with an input schema made
-/// from the public properties of their input type (camelCase names).
+/// from the public (string) properties of their input type (camelCase names).
 /// </summary>
 public sealed class McpToolLoader
 {
@@ -31,15 +31,7 @@ public sealed class McpToolLoader
         foreach (var property in input.GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {
             var name = JsonNamingPolicy.CamelCase.ConvertName(property.Name);
-            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-            var schema = new JsonObject
-            {
-                ["type"] = type == typeof(string) ? "string"
-                    : type == typeof(bool) ? "boolean"
-                    : type == typeof(int) || type == typeof(long) ? "integer"
-                    : type == typeof(double) || type == typeof(float) || type == typeof(decimal) ? "number"
-                    : "object",
-            };
+            var schema = new JsonObject { ["type"] = "string" };
             var attribute = property.GetCustomAttribute<McpToolInputAttribute>();
             if (!string.IsNullOrEmpty(attribute?.Description))
             {

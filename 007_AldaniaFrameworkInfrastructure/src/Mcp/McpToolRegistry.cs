@@ -17,7 +17,6 @@ public sealed class McpToolRegistry
 
     public void RegisterTool(McpToolDescriptor descriptor)
     {
-        ArgumentNullException.ThrowIfNull(descriptor);
         _tools[descriptor.Name] = descriptor;
     }
 

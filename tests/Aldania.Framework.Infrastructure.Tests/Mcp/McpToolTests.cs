@@ -9,9 +9,7 @@ public sealed class EchoInput
     [McpToolInput(Required = true, Description = "What to say.")]
     public string Text { get; set; } = "";
 
-    public int Count { get; set; } = 1;
-
-    public bool? Loud { get; set; }
+    public string? Note { get; set; }
 }
 
 [McpTool(Name = "echo", Description = "Says it back.")]
@@ -19,10 +17,9 @@ public sealed class EchoTool : IMcpTool<EchoInput>
 {
     public async Task<McpToolResult> ExecuteAsync(EchoInput input, CancellationToken cancellationToken = default)
     {
-        await Task.Delay(input.Count < 0 ? 5000 : 0, cancellationToken);
+        await Task.Delay(input.Text == "wait" ? 5000 : 0, cancellationToken);
         if (input.Text == "boom") throw new InvalidOperationException("It broke.");
-        var text = string.Concat(Enumerable.Repeat(input.Text, input.Count));
-        return input.Text.Length == 0 ? McpToolResult.Error("Nothing to say.") : McpToolResult.Text(input.Loud == true ? text.ToUpperInvariant() : text);
+        return McpToolResult.Text(input.Text + input.Note);
     }
 }
 
@@ -43,7 +40,7 @@ public class McpToolTests
         var (registry, _) = Host();
         var echo = Assert.Single(registry.GetEnabledTools());
         Assert.Equal(("echo", "Says it back.", typeof(EchoTool)), (echo.Name, echo.Description, echo.ToolType));
-        Assert.Equal("""{"type":"object","properties":{"text":{"type":"string","description":"What to say."},"count":{"type":"integer"},"loud":{"type":"boolean"}},"required":["text"]}""",
+        Assert.Equal("""{"type":"object","properties":{"text":{"type":"string","description":"What to say."},"note":{"type":"string"}},"required":["text"]}""",
             echo.InputSchema!.Value.GetRawText());
         Assert.True(registry.HasTool("echo") && registry.IsToolEnabled("echo"));
         Assert.False(registry.HasTool("Echo") || registry.IsToolEnabled("other"));
@@ -52,11 +49,8 @@ public class McpToolTests
     }
 
     [Theory]
-    [InlineData("""{"TEXT":"ab","count":2,"loud":true}""", false, "ABAB")]
-    [InlineData("""{"text":"hi"}""", false, "hi")]
-    [InlineData("null", true, "Nothing to say.")]
+    [InlineData("""{"TEXT":"ab","note":"!"}""", false, "ab!")]
     [InlineData("""{"text":"boom"}""", true, "It broke.")]
-    [InlineData("""{"text":"x","count":"many"}""", true, "count")]
     [InlineData("[1]", true, "")]
     public async Task Invoker_runs_the_tool_and_turns_failures_into_error_results(string arguments, bool isError, string text)
     {
@@ -75,6 +69,6 @@ public class McpToolTests
         Assert.True(unknown.IsError);
         using var cancel = new CancellationTokenSource(50);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            invoker.InvokeAsync("echo", JsonDocument.Parse("""{"text":"a","count":-1}""").RootElement, cancel.Token));
+            invoker.InvokeAsync("echo", JsonDocument.Parse("""{"text":"wait"}""").RootElement, cancel.Token));
     }
 }

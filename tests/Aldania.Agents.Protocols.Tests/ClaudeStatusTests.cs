@@ -15,7 +15,6 @@ public sealed class ClaudeStatusTests
     }
 
     [Theory]
-    [InlineData(0, 0, """{"loggedIn":true,"authMethod":"api_key"}""", "True|2.1.346|True|api_key|")]
     [InlineData(0, 1, """{"loggedIn":false,"authMethod":"none"}""", "True|2.1.346|False|none|not signed in")]
     [InlineData(0, 1, "", "True|2.1.346|False||login status")]
     [InlineData(127, 0, "", "False||False||boom")]

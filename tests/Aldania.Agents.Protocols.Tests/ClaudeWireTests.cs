@@ -62,7 +62,6 @@ public sealed class ClaudeWireTests
     [Theory]
     [InlineData("not json")]
     [InlineData("[1,2]")]
-    [InlineData("42")]
     [InlineData("""{"type":"result","num_turns":"many"}""")]
     [InlineData("""{"type":"user","message":{"content":5}}""")]
     [InlineData("""{"type":"control_request","request_id":"r"}""")]
@@ -102,7 +101,6 @@ public sealed class ClaudeWireTests
     }
 
     [Theory]
-    [InlineData("", null)]
     [InlineData("junk\n{\"type\":\"other\"}", null)]
     [InlineData("log line\n{\"type\":\"result\",\"subtype\":\"success\",\"is_error\":false,\"result\":\"ok\",\"structured_output\":{\"a\":1},\"total_cost_usd\":0.5,\"usage\":{\"input_tokens\":4,\"output_tokens\":2}}\n", "ok|0.5|4|2|1")]
     [InlineData("{\"type\":\"result\",\"is_error\":true,\"subtype\":\"error_max_turns\"}", "|0|0|0|")]

@@ -41,7 +41,7 @@ public sealed record ClaudeControlResponseBody
     public static ClaudeControlResponseBody Deny(string? message) => new() { Behavior = "deny", Message = message ?? DefaultDenyMessage };
 }
 
-/// <summary><c>{"type":"control_response","response":{"subtype":"success",…}}</c>.</summary>
+/// <summary><c>{"type":"control_response","response":{"subtype":"success"|"error",…}}</c>.</summary>
 internal sealed record ClaudeControlResponseEnvelope
 {
     [JsonPropertyName("type")]
@@ -51,30 +51,20 @@ internal sealed record ClaudeControlResponseEnvelope
     public required Inner Response { get; init; }
 
     public static ClaudeControlResponseEnvelope For(string requestId, ClaudeControlResponseBody body) =>
-        new() { Response = new Inner("success", requestId, body) };
+        new() { Response = new Inner("success", requestId, body, null) };
 
     internal sealed record Inner(
         [property: JsonPropertyName("subtype")] string Subtype,
         [property: JsonPropertyName("request_id")] string RequestId,
-        [property: JsonPropertyName("response")] ClaudeControlResponseBody Response);
+        [property: JsonPropertyName("response"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] ClaudeControlResponseBody? Response,
+        [property: JsonPropertyName("error"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Error);
 }
 
-/// <summary><c>{"type":"control_response","response":{"subtype":"error",…}}</c>.</summary>
-internal sealed record ClaudeControlErrorEnvelope
+/// <summary>The error form of <see cref="ClaudeControlResponseEnvelope"/>.</summary>
+internal static class ClaudeControlErrorEnvelope
 {
-    [JsonPropertyName("type")]
-    public string Type => "control_response";
-
-    [JsonPropertyName("response")]
-    public required Inner Response { get; init; }
-
-    public static ClaudeControlErrorEnvelope For(string requestId, string error) =>
-        new() { Response = new Inner("error", requestId, error) };
-
-    internal sealed record Inner(
-        [property: JsonPropertyName("subtype")] string Subtype,
-        [property: JsonPropertyName("request_id")] string RequestId,
-        [property: JsonPropertyName("error")] string Error);
+    public static ClaudeControlResponseEnvelope For(string requestId, string error) =>
+        new() { Response = new ClaudeControlResponseEnvelope.Inner("error", requestId, null, error) };
 }
 
 /// <summary>A request from the host to the CLI.</summary>

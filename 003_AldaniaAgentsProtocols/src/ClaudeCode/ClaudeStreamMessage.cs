@@ -33,9 +33,6 @@ public sealed record ClaudeUserStreamMessage : ClaudeStreamMessage
 /// <summary>The <c>message</c> of an assistant or user line.</summary>
 public sealed record ClaudeMessage
 {
-    [JsonPropertyName("role")]
-    public string? Role { get; init; }
-
     /// <summary>A string on the wire becomes one text block.</summary>
     [JsonPropertyName("content")]
     [JsonConverter(typeof(ClaudeContentListConverter))]

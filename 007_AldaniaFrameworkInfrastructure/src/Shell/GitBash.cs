@@ -14,19 +14,10 @@ public static class GitBash
             return null;
         }
 
-        var roots = new[]
+        var installed = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Git", "bin", "bash.exe");
+        if (File.Exists(installed))
         {
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs"),
-        };
-        foreach (var root in roots.Where(r => r.Length > 0))
-        {
-            var bash = System.IO.Path.Combine(root, "Git", "bin", "bash.exe");
-            if (File.Exists(bash))
-            {
-                return bash;
-            }
+            return installed;
         }
 
         // git.exe sits in <git root>\cmd or <git root>\bin (or mingw64\bin); bash.exe is in <git root>\bin.
@@ -40,7 +31,7 @@ public static class GitBash
             for (var dir = new DirectoryInfo(folder).Parent; dir is not null; dir = dir.Parent)
             {
                 var bash = System.IO.Path.Combine(dir.FullName, "bin", "bash.exe");
-                if (File.Exists(bash) && !bash.Contains(@"\System32\", StringComparison.OrdinalIgnoreCase))
+                if (File.Exists(bash))
                 {
                     return bash;
                 }

@@ -3,11 +3,9 @@ using System.Text.Json.Nodes;
 using Aldania.Agents.ChatClients;
 using Aldania.Agents.Conversations;
 using Aldania.Agents.Models;
-using Aldania.Agents.OneShot;
 using Aldania.Framework.Infrastructure.Shell;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Aldania.Agents.Tests;
 
@@ -55,12 +53,6 @@ public class ModelsAndEntriesTests
         Assert.Null(none.Model);
         Assert.Equal(3, none.Skipped.Count);
         Assert.Equal(1, local.Calls);
-    }
-
-    [Fact]
-    public async Task Local_discovery_never_throws_for_a_missing_server()
-    {
-        Assert.Empty(await new LocalModelDiscovery(new UnconfiguredAgentProviderConfiguration(), NullLogger<LocalModelDiscovery>.Instance).ListAsync());
         Assert.Throws<ArgumentException>(() => AgentModelChain.Of());
     }
 

@@ -60,8 +60,6 @@ public sealed class Sse(HttpContext ctx)
 {
     private bool _started;
 
-    public HttpResponse Response => ctx.Response;
-
     public Task Json(object body, int status = 200)
     {
         ctx.Response.StatusCode = status;

@@ -232,7 +232,7 @@ public sealed class BashParser(BashParserOptions options)
                 {
                     var descriptor = text[_at..digitsEnd];
                     _at = digitsEnd;
-                    return new Item(text[start.._at], descriptor, false, new DescriptorDuplicateRedirectAnalysis(descriptor));
+                    return new Item(text[start.._at], descriptor, false, new DescriptorDuplicateRedirectAnalysis());
                 }
             }
 
@@ -242,8 +242,8 @@ public sealed class BashParser(BashParserOptions options)
                 throw new FormatException("A redirect has no target.");
             }
             var (value, dynamic) = ReadWord();
-            ShellValueDomain target = dynamic ? new ShellValueDomain.Dynamic(value) : new ShellValueDomain.Exact(value);
-            return new Item(text[start.._at], value, dynamic, new FileRedirectAnalysis((both ? "&" : "") + op, target));
+            ShellValueDomain target = dynamic ? new ShellValueDomain.Dynamic() : new ShellValueDomain.Exact(value);
+            return new Item(text[start.._at], value, dynamic, new FileRedirectAnalysis(target));
         }
 
         /// <summary>Reads one word up to an unquoted blank or operator; dynamic when the shell would expand it.</summary>

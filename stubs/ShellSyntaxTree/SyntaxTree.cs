@@ -32,15 +32,15 @@ public sealed record ClauseElement(ClauseElementRole Role, string Value, string 
 public abstract record RedirectAnalysis(bool IsComplete);
 
 /// <summary><c>[n]&gt;&amp;m</c> or <c>[n]&lt;&amp;m</c>.</summary>
-public sealed record DescriptorDuplicateRedirectAnalysis(string Descriptor) : RedirectAnalysis(true);
+public sealed record DescriptorDuplicateRedirectAnalysis() : RedirectAnalysis(true);
 
 /// <summary>A redirect to or from a file; complete only when the target is a static word.</summary>
-public sealed record FileRedirectAnalysis(string Operator, ShellValueDomain Target) : RedirectAnalysis(Target is ShellValueDomain.Exact);
+public sealed record FileRedirectAnalysis(ShellValueDomain Target) : RedirectAnalysis(Target is ShellValueDomain.Exact);
 
 public abstract record ShellValueDomain
 {
     public sealed record Exact(string Value) : ShellValueDomain;
 
     /// <summary>A value only known when the shell expands it.</summary>
-    public sealed record Dynamic(string Raw) : ShellValueDomain;
+    public sealed record Dynamic : ShellValueDomain;
 }

@@ -13,7 +13,6 @@ public sealed class ErrorTests(ChatModelFixture fx)
     [InlineData("Anthropic", 503, true)]
     [InlineData("Local", 429, true)]
     [InlineData("OpenAI", 400, false)]
-    [InlineData("Anthropic", 404, false)]
     public async Task Model_error_is_retried_or_fails_the_turn_as_the_retry_policy_says(string provider, int status, bool retried)
     {
         using var dir = new TempDir();

@@ -25,7 +25,7 @@ public class PickerTests : ComponentTest
         Assert.Equal(["Old one", .. AgentModels.For(AgentModelProvider.Anthropic).Select(m => m.DisplayName)],
             Popovers.FindAll(".mud-list-item").Select(e => e.TextContent.Trim()));
         Popovers.FindAll(".mud-list-item").Single(e => e.TextContent.Trim() == "Opus 5.5").Click();
-        Assert.Same(AgentModels.Anthropic.Opus55, picked);
+        cut.WaitForAssertion(() => Assert.Same(AgentModels.Anthropic.Opus55, picked));
     }
 
     [Fact]

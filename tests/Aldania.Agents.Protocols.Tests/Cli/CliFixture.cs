@@ -23,31 +23,15 @@ public sealed class CliFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var bin = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'));
-        while (bin is not null && !File.Exists(Path.Combine(bin, "node_modules", ".bin", "claude"))) bin = Path.GetDirectoryName(bin);
-        Assert.True(bin is not null, "node_modules/.bin/claude not found: run npm ci at the repository root");
-        Claude = Path.Combine(bin!, "node_modules", ".bin", "claude");
-        Codex = Path.Combine(bin!, "node_modules", ".bin", "codex");
+        var bin = StandInCli.BinDirectory();
+        Claude = Path.Combine(bin, "claude");
+        Codex = Path.Combine(bin, "codex");
         _server = await ModelServerHost.StartAsync();
         var origin = _server.BaseAddress.ToString().TrimEnd('/');
         // Not under /tmp: codex warns about helper binaries there.
         _root = Path.Combine(AppContext.BaseDirectory, "cli-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(Path.Combine(_root, "codex"));
+        StandInCli.WriteCodexHome(Path.Combine(_root, "codex"), origin);
         Directory.CreateDirectory(Home);
-        File.WriteAllText(Path.Combine(_root, "codex", "config.toml"), $"""
-            model_provider = "standin"
-            model = "standin-model"
-            [model_providers.standin]
-            name = "Stand-in"
-            base_url = "{origin}/v1"
-            wire_api = "responses"
-            request_max_retries = 0
-            stream_max_retries = 0
-            [features]
-            plugins = false
-            remote_plugin = false
-            apps = false
-            """);
         string[] values = [Home, Path.Combine(_root, "codex"), origin, "standin", "1", "1", "1"];
         for (var i = 0; i < Variables.Length; i++)
         {

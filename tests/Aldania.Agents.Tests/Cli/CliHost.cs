@@ -4,6 +4,7 @@ using Aldania.Agents.Memory;
 using Aldania.Agents.Models;
 using Aldania.Framework.Infrastructure.Shell;
 using Microsoft.Extensions.DependencyInjection;
+using Aldania.Agents.Protocols.Tests.Cli;
 using ModelServer;
 
 namespace Aldania.Agents.Tests.Cli;
@@ -26,27 +27,11 @@ public sealed class CliHost : IAsyncLifetime, IAgentProviderConfiguration
 
     public async Task InitializeAsync()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "node_modules/.bin/claude"))) dir = Path.GetDirectoryName(dir.TrimEnd('/')) ?? throw new InvalidOperationException("run npm ci");
-        Bin = Path.Combine(dir, "node_modules/.bin");
+        Bin = StandInCli.BinDirectory();
         _server = await ModelServerHost.StartAsync();
         var origin = _server.BaseAddress.ToString().TrimEnd('/');
         Directory.CreateDirectory(Home);
-        Directory.CreateDirectory(CodexHome);
-        File.WriteAllText(Path.Combine(CodexHome, "config.toml"), $"""
-            model_provider = "standin"
-            model = "standin-model"
-            [model_providers.standin]
-            name = "Stand-in"
-            base_url = "{origin}/v1"
-            wire_api = "responses"
-            request_max_retries = 0
-            stream_max_retries = 0
-            [features]
-            plugins = false
-            remote_plugin = false
-            apps = false
-            """);
+        StandInCli.WriteCodexHome(CodexHome, origin);
         Env = new Dictionary<string, string>
         {
             ["HOME"] = Home, ["CODEX_HOME"] = CodexHome, ["ANTHROPIC_BASE_URL"] = origin, ["ANTHROPIC_API_KEY"] = "standin",

@@ -39,8 +39,12 @@ public static class PlatformServer
 
         async Task Save(string kind, string json)
         {
+            // Written beside the folder, then moved in, so that a report appears in it whole.
             var folder = Directory.CreateDirectory(Path.Combine(reports, kind)).FullName;
-            await File.WriteAllTextAsync(Path.Combine(folder, $"{DateTime.UtcNow.Ticks:D19}-{Guid.NewGuid():N}.json"), json);
+            var name = $"{DateTime.UtcNow.Ticks:D19}-{Guid.NewGuid():N}.json";
+            var partial = Path.Combine(reports, name + ".partial");
+            await File.WriteAllTextAsync(partial, json);
+            File.Move(partial, Path.Combine(folder, name));
         }
 
         app.MapPost("/diagnostics/crashes", (HttpRequest request) => Store(request, "crashes"));

@@ -36,6 +36,8 @@ public class TranscriptTests : ComponentTest
         Assert.Equal("$0.25", cut.Find(".entry-turn-cost").TextContent);
         Assert.Equal("2 turns", cut.Find(".entry-turn-count").TextContent);
         Assert.NotNull(cut.Find(".agent-typing"));
+        var scroll = Assert.Single(JSInterop.Invocations, i => i.Identifier == "mudScrollManager.scrollToBottom");
+        Assert.Equal("agent-transcript", cut.Find((string)scroll.Arguments[0]!).ClassName);
 
         Assert.DoesNotContain("pondering", cut.Markup);
         cut.Find(".entry-reasoning .entry-row-header").Click();

@@ -165,7 +165,7 @@ public class AgentTranscript : ComponentBase
         {
             // The interop call fails once the circuit is gone; only those two exceptions are
             // swallowed, and any other failure propagates.
-            await ScrollManager.ScrollToBottomAsync(_elementId);
+            await ScrollManager.ScrollToBottomAsync("#" + _elementId);
         }
         catch (Exception ex) when (ex is Microsoft.JSInterop.JSDisconnectedException or ObjectDisposedException)
         {

@@ -61,8 +61,8 @@ public static class RealPath
         // — which on macOS is the norm, because /var, /tmp and /etc are
         // all symlinks and most things are not.
         var root = Path.GetPathRoot(full) ?? string.Empty;
-        // examined turns false once any component couldn't be probed. degraded marks a component
-        // that exceeded the link limit.
+        // examined turns false once any component couldn't be probed or exceeded the link limit;
+        // degraded marks the latter.
         var examined = true;
         var degraded = false;
         resolved = root;
@@ -84,6 +84,7 @@ public static class RealPath
             if (followed is null)
             {
                 degraded = true;
+                examined = false;
                 resolved = Path.Combine(resolved, name);
             }
             else
@@ -232,7 +233,7 @@ public static class RealPath
                         ? new FileInfo(resolved).ResolveLinkTarget(returnFinalTarget: true)
                         : null;
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 target = null;
             }

@@ -59,10 +59,10 @@ public partial class AgentConversationToolbar : ComponentBase
     public static string FormatTokens(long tokens)
     {
         string formatted;
-        // Rounding to one decimal can push 999950 to "1000k" rather than "1M".
+        // From 999950 on, one decimal of k would round to "1000k", so those counts take "M".
         if (tokens < 1000)
             formatted = tokens.ToString(CultureInfo.InvariantCulture);
-        else if (tokens < 1_000_000)
+        else if (tokens < 999_950)
             formatted = (tokens / 1000.0).ToString("0.#", CultureInfo.InvariantCulture) + "k";
         else
             formatted = (tokens / 1_000_000.0).ToString("0.#", CultureInfo.InvariantCulture) + "M";

@@ -504,8 +504,8 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
                 ? PlanModeSystemPrompt
                 : _systemPrompt + "\n\n" + PlanModeSystemPrompt
             : _systemPrompt;
-        // With no system prompt and plan mode off, no system message is sent.
-        if (systemPrompt != null)
+        // With no (or an empty) system prompt and plan mode off, no system message is sent.
+        if (!string.IsNullOrEmpty(systemPrompt))
             messages.Insert(0, new ChatMessage(ChatRole.System, systemPrompt));
 
         // Partial updates accumulate until a response that could be replayed finishes, so that

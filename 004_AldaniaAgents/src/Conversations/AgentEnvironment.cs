@@ -21,9 +21,9 @@ internal static partial class AgentEnvironment
     }
 
     /// <summary>
-    /// Anchored at both ends so a partial match inside a longer name is not accepted; a leading
-    /// digit or an empty name fails.
+    /// Anchored at both ends (\z, as $ would allow a final line break) so a partial match inside a
+    /// longer name is not accepted; a leading digit or an empty name fails.
     /// </summary>
-    [GeneratedRegex("^[A-Za-z_][A-Za-z0-9_]*$")]
+    [GeneratedRegex(@"^[A-Za-z_][A-Za-z0-9_]*\z")]
     private static partial Regex ValidName();
 }

@@ -21,7 +21,7 @@ internal static class MemoryRepositoryName
     /// </summary>
     public static string For(string workingDirectory) =>
         Sanitize(RealPath.Resolve(
-            RepositoryRoot(Path.GetFullPath(workingDirectory))));
+            RepositoryRoot(RealPath.Resolve(workingDirectory))));
 
     /// <summary>
     /// The folder a repository's work lives in: the nearest folder holding

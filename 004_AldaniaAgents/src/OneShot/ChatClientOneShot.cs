@@ -58,7 +58,7 @@ internal sealed class ChatClientOneShot
         {
             // The history is the system prompt plus one user turn, because a one-shot has no
             // prior exchange to continue - everything it needs has to be in this request.
-            var messages = request.SystemPrompt is null
+            var messages = string.IsNullOrEmpty(request.SystemPrompt)
                 ? new List<ChatMessage> { new(ChatRole.User, request.Prompt) }
                 : new List<ChatMessage> { new(ChatRole.System, request.SystemPrompt), new(ChatRole.User, request.Prompt) };
 

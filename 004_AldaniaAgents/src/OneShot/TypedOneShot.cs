@@ -173,13 +173,16 @@ internal static class TypedOneShot
         if (previousAnswer is not null)
         {
             builder.Append("Previous answer:\n");
-            // The limit counts UTF-16 chars, so the cut can fall between the two halves of a
-            // surrogate pair.
+            // The limit counts UTF-16 chars; a cut that would split a surrogate pair drops its
+            // first half too.
             if (previousAnswer.Length > MaximumPreviousAnswerLength)
             {
                 // Cut at a character boundary, and say so: a prefix reads as a
                 // complete answer otherwise.
-                builder.Append(previousAnswer, 0, MaximumPreviousAnswerLength)
+                var cut = char.IsHighSurrogate(previousAnswer[MaximumPreviousAnswerLength - 1])
+                    ? MaximumPreviousAnswerLength - 1
+                    : MaximumPreviousAnswerLength;
+                builder.Append(previousAnswer, 0, cut)
                     .Append("\n(The answer was cut short here.)");
             }
             else

@@ -1,115 +1,58 @@
-using System.Globalization;
+using System.Collections.Generic;
 using System.Text.Json;
 
 namespace Aldania.Agents.Protocols.Codex;
 
 /// <summary>
-/// A request from the app server asking for approval of a file change.
+/// A normalized thread item. Each variant carries the item's id plus its
+/// variant-specific payload.
 /// </summary>
-public sealed record CodexFileChangeApprovalRequest(
-    CodexRequestId Id,
-    string ThreadId,
-    string TurnId,
-    string ItemId,
-    string? Reason,
-    string? GrantRoot)
-    : CodexServerRequest(Id, "item/fileChange/requestApproval")
-{
-    public string ThreadId { get; init; } = ThreadId;
-
-    public string TurnId { get; init; } = TurnId;
-
-    public string ItemId { get; init; } = ItemId;
-
-    public string? Reason { get; init; } = Reason;
-
-    public string? GrantRoot { get; init; } = GrantRoot;
-}
+public abstract record CodexThreadItem(string Id);
 
 /// <summary>
-/// Holds a request whose method has no dedicated type, keeping its raw parameters.
+/// Only the id is carried, so the message text cannot be rebuilt from this item.
 /// </summary>
-public sealed record CodexUnknownServerRequest(CodexRequestId Id, string Method, JsonElement Parameters)
-    : CodexServerRequest(Id, Method)
-{
-    public JsonElement Parameters { get; init; } = Parameters;
-}
+public sealed record CodexUserMessageItem(string Id) : CodexThreadItem(Id);
+
+public sealed record CodexAgentMessageItem(
+    string Id,
+    string? Text,
+    string? Phase) : CodexThreadItem(Id);
+
+public sealed record CodexReasoningItem(
+    string Id,
+    IReadOnlyList<string> Summary) : CodexThreadItem(Id);
 
 /// <summary>
-/// Identifies a JSON-RPC request.
+/// ExitCode is null where no exit code is reported.
 /// </summary>
-public readonly record struct CodexRequestId : IEquatable<CodexRequestId>
-{
-    /// <summary>
-    /// Holds either a number or a string; a non-null _text marks the string form, so the default
-    /// value is the number 0.
-    /// </summary>
-    private readonly long _number;
-    private readonly string? _text;
+public sealed record CodexCommandExecutionItem(
+    string Id,
+    string? Command,
+    string? Cwd,
+    string? Status,
+    string? AggregatedOutput,
+    int? ExitCode) : CodexThreadItem(Id);
 
-    public CodexRequestId(long number)
-    {
-        _number = number;
-    }
+public sealed record CodexFileChangeItem(
+    string Id,
+    IReadOnlyList<CodexFileChange> Changes,
+    string? Status) : CodexThreadItem(Id);
 
-    public CodexRequestId(string text)
-    {
-        // Null is rejected so that a string id can never be mistaken for the number form.
-        _text = text ?? throw new ArgumentNullException(nameof(text));
-    }
+/// <summary>
+/// Arguments is a JsonElement, so it stays valid only while its parent JsonDocument is alive. A
+/// deserialized value keeps its own copy, but one taken from a disposed document must be cloned
+/// first.
+/// </summary>
+public sealed record CodexMcpToolCallItem(
+    string Id,
+    string? Server,
+    string? Tool,
+    JsonElement Arguments,
+    string? Status,
+    string? ResultText,
+    string? Error) : CodexThreadItem(Id);
 
-    /// <summary>
-    /// Reads the identifier from a JSON number or string.
-    /// </summary>
-    public static CodexRequestId Parse(JsonElement element)
-    {
-        if (!TryParse(element, out CodexRequestId id))
-        {
-            throw new JsonException("A request id must be an integer or a string.");
-        }
-
-        return id;
-    }
-
-    /// <summary>
-    /// Reads the identifier if the element holds a JSON number or string.
-    /// </summary>
-    public static bool TryParse(JsonElement element, out CodexRequestId id)
-    {
-        switch (element.ValueKind)
-        {
-            // Numbers with a fraction or outside the long range fail TryGetInt64 and fall through
-            // to the default case, so they are not accepted.
-            case JsonValueKind.Number when element.TryGetInt64(out long number):
-                id = new(number);
-                return true;
-            case JsonValueKind.String:
-                id = new(element.GetString()!);
-                return true;
-            default:
-                id = default;
-                return false;
-        }
-    }
-
-    /// <summary>
-    /// Writes the id back in its original JSON kind, so a reply matches the request's id type.
-    /// </summary>
-    public void WriteTo(Utf8JsonWriter writer)
-    {
-        if (_text is null)
-        {
-            writer.WriteNumberValue(_number);
-        }
-        else
-        {
-            writer.WriteStringValue(_text);
-        }
-    }
-
-    /// <summary>
-    /// Invariant culture keeps numeric ids free of locale-specific formatting.
-    /// </summary>
-    public override string ToString() => _text ?? _number.ToString(CultureInfo.InvariantCulture);
-}
-
+public sealed record CodexWebSearchItem(
+    string Id,
+    string? Query) : CodexThreadItem(Id);

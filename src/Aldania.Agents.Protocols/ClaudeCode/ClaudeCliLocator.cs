@@ -12,7 +12,7 @@ internal sealed record ClaudeCliCommand(string? Command, string? Problem)
     public static ClaudeCliCommand Missing(string problem) => new(Command: null, Problem: problem);
 
     /// <summary>The resolved command. Only meaningful when there is no problem.</summary>
-    public string Require() => Command ?? throw new System.InvalidOperationException(Problem);
+    public string Require() => Command ?? throw new InvalidOperationException(Problem);
 }
 
 /// <summary>
@@ -36,14 +36,14 @@ internal sealed class ClaudeCliLocator
     private readonly bool _isWindows;
     private readonly string? _pathVariable;
     private readonly string? _userProfile;
-    private readonly System.Func<string, bool> _fileExists;
+    private readonly Func<string, bool> _fileExists;
 
     public ClaudeCliLocator()
         : this(
-            isWindows: System.OperatingSystem.IsWindows(),
-            pathVariable: System.Environment.GetEnvironmentVariable("PATH"),
-            userProfile: System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile),
-            fileExists: System.IO.File.Exists)
+            isWindows: OperatingSystem.IsWindows(),
+            pathVariable: Environment.GetEnvironmentVariable("PATH"),
+            userProfile: Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            fileExists: File.Exists)
     {
     }
 
@@ -51,7 +51,7 @@ internal sealed class ClaudeCliLocator
         bool isWindows,
         string? pathVariable,
         string? userProfile,
-        System.Func<string, bool> fileExists)
+        Func<string, bool> fileExists)
     {
         _isWindows = isWindows;
         _pathVariable = pathVariable;
@@ -75,7 +75,7 @@ internal sealed class ClaudeCliLocator
 
         // Naming plain "claude", in any case, is treated like giving no path, so the full search
         // still runs.
-        if (requested is null || requested.Equals(ClaudeCliArguments.DefaultCliCommand, System.StringComparison.OrdinalIgnoreCase))
+        if (requested is null || requested.Equals(ClaudeCliArguments.DefaultCliCommand, StringComparison.OrdinalIgnoreCase))
         {
             return Locate();
         }
@@ -98,7 +98,7 @@ internal sealed class ClaudeCliLocator
 
         // PATH entries are searched in order and the first claude.exe wins. Empty and padded
         // entries are dropped, so ";;" or " C:\tools " never yields a bogus path.
-        foreach (var folder in (_pathVariable ?? string.Empty).Split(';', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+        foreach (var folder in (_pathVariable ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             // A trailing backslash is removed because the file constants begin with one; "C:\bin\"
             // and "C:\bin" both give "C:\bin\claude.exe".
@@ -169,8 +169,8 @@ internal sealed class ClaudeCliLocator
     }
 
     private static bool IsScript(string path) =>
-        path.EndsWith(".cmd", System.StringComparison.OrdinalIgnoreCase) ||
-        path.EndsWith(".bat", System.StringComparison.OrdinalIgnoreCase);
+        path.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) ||
+        path.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
 
     private static string ScriptProblem(string script) =>
         $"{script} is a command script, and agents cannot be started through one. Install Claude Code with the native installer, or set the path to a claude.exe.";

@@ -270,7 +270,7 @@ internal sealed class CodexAppServerFactory : ICodexAppServerFactory
 
             return disabled;
         }
-        catch (Exception exception) when (exception is System.Text.Json.JsonException or InvalidOperationException or TimeoutException or System.IO.IOException or System.ComponentModel.Win32Exception)
+        catch (Exception exception) when (exception is System.Text.Json.JsonException or InvalidOperationException or TimeoutException or IOException or System.ComponentModel.Win32Exception)
         {
             // A required strict config fails the start. Otherwise the process starts with every
             // configured server left as it was.

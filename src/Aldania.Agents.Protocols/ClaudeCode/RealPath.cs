@@ -98,7 +98,6 @@ public static class RealPath
 
     private static string? Follow(string root, string directory, string name, ref bool examined)
     {
-        var directory_ = directory;
         var pending = new Stack<string>();
         pending.Push(name);
 
@@ -113,15 +112,15 @@ public static class RealPath
             if (part is "..")
             {
                 // ".." at the root stays at the root, because GetDirectoryName returns null there.
-                directory_ = Path.GetDirectoryName(directory_) ?? root;
+                directory = Path.GetDirectoryName(directory) ?? root;
                 continue;
             }
 
-            var candidate = Path.Combine(directory_, part);
+            var candidate = Path.Combine(directory, part);
             var link = ReadLink(candidate, ref examined);
             if (link is null)
             {
-                directory_ = candidate;
+                directory = candidate;
                 continue;
             }
 
@@ -138,7 +137,7 @@ public static class RealPath
             // including ".." segments inside the target itself.
             if (Path.IsPathRooted(link))
             {
-                directory_ = root;
+                directory = root;
             }
 
             // Components are pushed in reverse so they pop in order; "../b/c" pops "..", then "b",
@@ -152,7 +151,7 @@ public static class RealPath
             }
         }
 
-        return directory_;
+        return directory;
     }
 
     // A target containing replacement characters could not be decoded

@@ -13,7 +13,7 @@ namespace Aldania.Agents.Protocols.ClaudeCode;
 /// matched to their pending requests instead. <see cref="InterruptAsync"/>
 /// waits a bounded time for the acknowledgement and falls back to SIGINT.
 /// </remarks>
-internal sealed class ClaudeCliProcess : IClaudeCliProcess, IAsyncDisposable
+internal sealed class ClaudeCliProcess : IClaudeCliProcess
 {
     private static readonly TimeSpan DefaultControlAckTimeout = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan DefaultInterruptAckTimeout = TimeSpan.FromSeconds(2);

@@ -13,32 +13,18 @@ public sealed record CodexFileChangeApprovalRequest(
     string ItemId,
     string? Reason,
     string? GrantRoot)
-    : CodexServerRequest(Id, "item/fileChange/requestApproval")
-{
-    public string ThreadId { get; init; } = ThreadId;
-
-    public string TurnId { get; init; } = TurnId;
-
-    public string ItemId { get; init; } = ItemId;
-
-    public string? Reason { get; init; } = Reason;
-
-    public string? GrantRoot { get; init; } = GrantRoot;
-}
+    : CodexServerRequest(Id, "item/fileChange/requestApproval");
 
 /// <summary>
 /// Holds a request whose method has no dedicated type, keeping its raw parameters.
 /// </summary>
 public sealed record CodexUnknownServerRequest(CodexRequestId Id, string Method, JsonElement Parameters)
-    : CodexServerRequest(Id, Method)
-{
-    public JsonElement Parameters { get; init; } = Parameters;
-}
+    : CodexServerRequest(Id, Method);
 
 /// <summary>
 /// Identifies a JSON-RPC request.
 /// </summary>
-public readonly record struct CodexRequestId : IEquatable<CodexRequestId>
+public readonly record struct CodexRequestId
 {
     /// <summary>
     /// Holds either a number or a string; a non-null _text marks the string form, so the default

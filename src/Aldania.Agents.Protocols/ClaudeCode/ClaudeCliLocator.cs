@@ -129,7 +129,7 @@ internal sealed class ClaudeCliLocator
 
         // Without a user profile there is no install folder to check, and the final message then
         // mentions only the PATH.
-        var installFolder = string.IsNullOrWhiteSpace(_userProfile) ? null : _userProfile!.TrimEnd('\\') + NativeInstallFolder;
+        var installFolder = string.IsNullOrWhiteSpace(_userProfile) ? null : _userProfile.TrimEnd('\\') + NativeInstallFolder;
 
         // The install folder is checked only after the whole PATH, so any claude.exe on the PATH
         // takes precedence over it.

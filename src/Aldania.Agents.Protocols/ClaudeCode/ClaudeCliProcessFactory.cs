@@ -118,7 +118,7 @@ internal sealed class ClaudeCliProcessFactory : IClaudeCliProcessFactory
 
         if (!string.IsNullOrWhiteSpace(options.Effort))
         {
-            builder.Append(" --effort ").Append(ClaudeCliArguments.Quote(options.Effort!));
+            builder.Append(" --effort ").Append(ClaudeCliArguments.Quote(options.Effort));
         }
 
         if (options.MaxBudgetUsd is { } budget)

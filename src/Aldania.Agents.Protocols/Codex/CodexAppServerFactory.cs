@@ -218,7 +218,7 @@ internal sealed class CodexAppServerFactory : ICodexAppServerFactory
 
         if (!string.IsNullOrWhiteSpace(options.WorkingDirectory))
         {
-            command = command.WithWorkingDirectory(options.WorkingDirectory!);
+            command = command.WithWorkingDirectory(options.WorkingDirectory);
         }
 
         var environment = BuildEnvironment(options);

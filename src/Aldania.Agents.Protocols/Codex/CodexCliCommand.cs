@@ -14,5 +14,5 @@ internal sealed record CodexCliCommand(string? Command, string? Problem)
     /// <summary>
     /// The command to start the CLI with, or the reason there is none to start.
     /// </summary>
-    public string Require() => Command ?? throw new InvalidOperationException(Problem!);
+    public string Require() => Command ?? throw new InvalidOperationException(Problem);
 }

@@ -31,7 +31,7 @@ namespace Aldania.Agents.Protocols.ClaudeCode;
 /// silently, and skips a malformed/unparseable line rather than failing the
 /// whole read — matching the append-only, crash-truncates-a-line reality and
 /// this repo's existing precedent (see
-/// <see cref="Codex.CodexAppServerProcess"/>'s inbound-parse handling).</para>
+/// <see cref="Codex.CodexAppServer"/>'s inbound-parse handling).</para>
 /// </summary>
 public sealed partial class ClaudeTranscriptReader
 {

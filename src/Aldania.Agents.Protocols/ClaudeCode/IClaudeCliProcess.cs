@@ -56,7 +56,7 @@ public interface IClaudeCliProcess : IAsyncDisposable
     /// <paramref name="error"/> — the single denial path, replacing each
     /// consumer's own hand-rolled <c>PermissionGrant.Deny(reason)</c>
     /// response (and its separate Suppress-the-late-answer synthesized
-    /// denial), per the earlier Codex/Gemini single-method-denial fix.
+    /// denial).
     /// </summary>
     Task RespondToControlRequestWithErrorAsync(string requestId, string error, CancellationToken ct = default);
 

@@ -4,7 +4,7 @@ using Aldania.Framework.Infrastructure.Shell;
 namespace Aldania.Agents.Protocols.ClaudeCode;
 
 /// <summary>
-/// How Claude Code is named and quoted on the command line. Shared by the CLI arguments and by CliWrap so that quoting lives in one place only.
+/// How Claude Code is named and quoted on the command line. Shared by the CLI arguments and by the <see cref="ShellCommand"/> so that quoting lives in one place only.
 /// </summary>
 internal static class ClaudeCliArguments
 {

@@ -1,7 +1,7 @@
 namespace Aldania.Agents.Protocols.ClaudeCode;
 
 /// <summary>The outcome of looking for Claude Code: either a command to run, or the reason there is not one.</summary>
-/// <param name="Command">The command to hand to CliWrap, if one was found.</param>
+/// <param name="Command">The command to hand to the shell executor, if one was found.</param>
 /// <param name="Problem">When no command was found, what was being looked for and why it could not be used.</param>
 internal sealed record ClaudeCliCommand(string? Command, string? Problem)
 {

@@ -86,7 +86,7 @@ internal static class DibFormat
             for (var i = 3; i < rgba.Length; i += 4) rgba[i] = 255;
 
         using var png = new MemoryStream();
-        new ImageWriter().WritePng(rgba, width, rows, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, png);
+        new ImageWriter().WritePng(rgba, width, rows, ColorComponents.RedGreenBlueAlpha, png);
         return png.ToArray();
     }
 

@@ -15,7 +15,7 @@ internal static class WicPngDecoder
             var bytes = png.ToArray();
             if (ImageInfo.FromStream(new MemoryStream(bytes)) is not { } info || (long)info.Width * info.Height * 4 > maxBytes)
                 return false;
-            var image = ImageResult.FromMemory(bytes, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+            var image = ImageResult.FromMemory(bytes, ColorComponents.RedGreenBlueAlpha);
             for (var i = 0; i < image.Data.Length; i += 4)
                 (image.Data[i], image.Data[i + 2]) = (image.Data[i + 2], image.Data[i]);
             (width, height, bgra) = (image.Width, image.Height, image.Data);

@@ -5,6 +5,8 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Buffers.Binary;
 using Windows.Win32;
+using Windows.Win32.Foundation;
+using Windows.Win32.System.Memory;
 using Hermes.Abstractions;
 using Hermes.Contracts.DataTransfer;
 using Hermes.DataTransfer;
@@ -40,10 +42,10 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
                 // Another process may hold the clipboard. Retries up to OpenAttempts times with a
                 // short sleep between tries, then throws IOException.
                 for (var attempt = 1;; attempt++)
-                    if (PInvoke.OpenClipboard(global::Windows.Win32.Foundation.HWND.Null)) return default;
+                    if (PInvoke.OpenClipboard(HWND.Null)) return default;
                     else if (attempt == OpenAttempts)
-                        throw new System.IO.IOException("The clipboard is in use by another application.");
-                    else System.Threading.Thread.Sleep(OpenAttempts);
+                        throw new IOException("The clipboard is in use by another application.");
+                    else Thread.Sleep(OpenAttempts);
             }
             catch { s_openLock.Exit(); throw; }
         }
@@ -54,7 +56,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
             s_openLock.Exit();
         }
 
-        private static readonly System.Threading.Lock s_openLock = new();
+        private static readonly Lock s_openLock = new();
     }
     private const int OpenAttempts = 10;
 
@@ -147,7 +149,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
         using (ClipboardScope.Open())
         {
             // A failure here aborts before any format is written.
-            if (!PInvoke.EmptyClipboard()) throw new System.IO.IOException("The clipboard could not be emptied.");
+            if (!PInvoke.EmptyClipboard()) throw new IOException("The clipboard could not be emptied.");
             foreach (var (format, data) in formats)
                 SetData(format, data.Span);
         }
@@ -249,7 +251,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
         if (!IsAvailable(format)) return null;
         var handle = PInvoke.GetClipboardData(format);
         if (handle.IsNull) return null;
-        var memory = new global::Windows.Win32.Foundation.HGLOBAL(handle.Value);
+        var memory = new HGLOBAL(handle.Value);
         // GlobalSize reports the allocation size, which can exceed the data placed there. Text
         // decoding therefore stops at the first NUL.
         var size = (int)PInvoke.GlobalSize(memory);
@@ -267,19 +269,19 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
 
     private static unsafe void SetData(uint format, ReadOnlySpan<byte> data)
     {
-        var handle = PInvoke.GlobalAlloc(global::Windows.Win32.System.Memory.GLOBAL_ALLOC_FLAGS.GMEM_MOVEABLE,
+        var handle = PInvoke.GlobalAlloc(GLOBAL_ALLOC_FLAGS.GMEM_MOVEABLE,
             (nuint)Math.Max(data.Length, 1));
         if (handle.IsNull) throw new OutOfMemoryException("GlobalAlloc failed for clipboard data.");
         var locked = PInvoke.GlobalLock(handle);
-        if (locked is null) { PInvoke.GlobalFree(handle); throw new System.IO.IOException("GlobalLock failed for clipboard data."); }
+        if (locked is null) { PInvoke.GlobalFree(handle); throw new IOException("GlobalLock failed for clipboard data."); }
         data.CopyTo(new Span<byte>(locked, data.Length));
         PInvoke.GlobalUnlock(handle);
         // On success the system owns the memory; it is freed here only when SetClipboardData
         // rejects it.
-        if (PInvoke.SetClipboardData(format, new global::Windows.Win32.Foundation.HANDLE(handle.Value)).IsNull)
+        if (PInvoke.SetClipboardData(format, new HANDLE(handle.Value)).IsNull)
         {
             PInvoke.GlobalFree(handle);
-            throw new System.IO.IOException($"The clipboard rejected format {format}.");
+            throw new IOException($"The clipboard rejected format {format}.");
         }
     }
 
@@ -296,7 +298,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
 
     private static string DecodeUtf16(byte[] bytes)
     {
-        var chars = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, char>(
+        var chars = MemoryMarshal.Cast<byte, char>(
             bytes.AsSpan(0, bytes.Length & ~1));
         var terminator = chars.IndexOf('\0');
         return new string(terminator >= 0 ? chars[..terminator] : chars);

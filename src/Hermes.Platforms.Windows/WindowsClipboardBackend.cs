@@ -45,7 +45,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
                     if (PInvoke.OpenClipboard(HWND.Null)) return default;
                     else if (attempt == OpenAttempts)
                         throw new IOException("The clipboard is in use by another application.");
-                    else Thread.Sleep(OpenAttempts);
+                    else Thread.Sleep(OpenRetryDelayMilliseconds);
             }
             catch { s_openLock.Exit(); throw; }
         }
@@ -59,6 +59,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
         private static readonly Lock s_openLock = new();
     }
     private const int OpenAttempts = 10;
+    private const int OpenRetryDelayMilliseconds = 10;
 
     /// <summary>Images larger than this skip the legacy DIB mirror, which is uncompressed.</summary>
     private const long MaxLegacyDibBytes = 256L * 1024 * 1024;

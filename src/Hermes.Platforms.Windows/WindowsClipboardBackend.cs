@@ -135,7 +135,7 @@ internal sealed class WindowsClipboardBackend : IClipboardBackend, IDisposable
         {
             Text = unicode is null ? null : DecodeUtf16(unicode),
             Html = html is null ? null : CfHtmlFormat.Parse(html),
-            Png = image is null ? null : (ReadOnlyMemory<byte>?)new ReadOnlyMemory<byte>(image),
+            Png = image is null ? null : new ReadOnlyMemory<byte>(image),
             Files = drop is null ? null : DropFilesFormat.Parse(drop) is { Count: > 0 } files ? files : null,
             Url = url is null ? null : ParseUrl(url),
             Custom = extra

@@ -12,7 +12,7 @@ public static class HotkeyAccelerator
         if (accelerator.Alt) parts.Add("Alt");
         if (accelerator.Shift) parts.Add("Shift");
         if (accelerator.Meta) parts.Add("Meta");
-        parts.Add(accelerator.Key is >= Key.D0 and <= Key.D9 ? ((int)(accelerator.Key - Key.D0)).ToString() : accelerator.Key.ToString());
+        parts.Add(accelerator.Key is >= Key.D0 and <= Key.D9 ? (accelerator.Key - Key.D0).ToString() : accelerator.Key.ToString());
         return string.Join('+', parts);
     }
 }

@@ -189,7 +189,7 @@ internal sealed partial class WindowsGlobalHotkeyBackend : IGlobalHotkeyBackend
         // registered, since registering it again fails with
         // ERROR_CLASS_ALREADY_EXISTS.
         private const string WindowClassName = "HermesGlobalHotkeys";
-        private const uint WmWork = (uint)PInvoke.WM_USER + 1;
+        private const uint WmWork = PInvoke.WM_USER + 1;
 
         private static readonly WNDPROC s_wndProc = static (hwnd, msg, wParam, lParam) =>
             PInvoke.DefWindowProc(hwnd, msg, wParam, lParam);

@@ -16,7 +16,7 @@ internal sealed partial class WindowsClipboardMonitor : IDisposable
 {
     private const string WindowClassName = "HermesClipboardMonitor";
     private const uint WmClipboardUpdate = 0x031D;
-    private const uint WmStop = 0x0401; // WM_USER + 1
+    private const uint WmStop = PInvoke.WM_USER + 1;
     private static readonly HWND s_messageOnlyParent = new(-3); // HWND_MESSAGE
 
     private static bool s_classRegistered;

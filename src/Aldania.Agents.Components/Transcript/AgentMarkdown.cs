@@ -94,7 +94,7 @@ public class AgentMarkdown : ComponentBase
     {
         // Relative links and bare fragments fail the absolute-URI parse, so they also collapse to
         // "#".
-        if (!System.Uri.TryCreate(url, UriKind.Absolute, out var uri) || !SafeLinkSchemes.Contains(uri.Scheme))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || !SafeLinkSchemes.Contains(uri.Scheme))
         {
             return "#";
         }

@@ -69,7 +69,7 @@ internal sealed class WorkspaceRoot
         // An offset of 0 or less starts at line 1; a limit outside 1 to 2000 is clamped to that
         // range.
         var first = Math.Max(1, offset ?? 1);
-        var count = Math.Clamp(limit ?? 2000, 1, 2000);
+        var count = Math.Clamp(limit ?? AgentWorkspaceTools.MaxReadLines, 1, AgentWorkspaceTools.MaxReadLines);
         var builder = new StringBuilder();
         var lineNumber = 0;
         var read = 0;
@@ -88,7 +88,7 @@ internal sealed class WorkspaceRoot
             var size = Encoding.UTF8.GetByteCount(entry);
             // Stops on whichever comes first, the line count or 256 KB of UTF-8 output, and the
             // reply says where to resume.
-            if (read == count || bytes + size > 262144)
+            if (read == count || bytes + size > AgentWorkspaceTools.MaxReadBytes)
             {
                 cut = true;
                 break;
@@ -129,7 +129,7 @@ internal sealed class WorkspaceRoot
 
             // A 501st match adds the notice instead, so the list holds at most 500 paths and one
             // notice.
-            if (entries.Count == 500)
+            if (entries.Count == AgentWorkspaceTools.MaxListEntries)
             {
                 entries.Add("[Stopped at 500 entries; narrow the path or pattern.]");
                 break;
@@ -205,7 +205,7 @@ internal sealed class WorkspaceRoot
 
                 // The cap is checked only on a match, so the reply holds at most 200 results plus
                 // one notice.
-                if (results.Count == 200)
+                if (results.Count == AgentWorkspaceTools.MaxMatches)
                 {
                     results.Add("[Stopped at 200 matches; narrow the regex, path or pattern.]");
                     return string.Join('\n', results);
@@ -231,7 +231,7 @@ internal sealed class WorkspaceRoot
         content ??= string.Empty;
         // The limit is measured in encoded bytes, not characters, so 1048576 bytes is the largest
         // allowed.
-        if (Utf8NoBom.GetByteCount(content) > 1048576)
+        if (Utf8NoBom.GetByteCount(content) > AgentWorkspaceTools.MaxWriteBytes)
             return $"{path} was not written: the content is larger than 1024 KB.";
 
         try
@@ -508,7 +508,7 @@ internal sealed class WorkspaceRoot
     }
 
     private static bool IsSearchable(string file) =>
-        new FileInfo(file).Length <= 1048576L && !IsBinary(file);
+        new FileInfo(file).Length <= AgentWorkspaceTools.MaxSearchFileBytes && !IsBinary(file);
 
     private static bool IsBinary(string file)
     {

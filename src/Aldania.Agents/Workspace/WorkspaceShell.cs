@@ -103,7 +103,7 @@ internal sealed class WorkspaceShell
         // A command that could not start or failed on the way returns its
         // reason as text rather than ending the turn.
         catch (Exception ex) when (ex is
-            System.ComponentModel.Win32Exception or IOException or
+            Win32Exception or IOException or
             InvalidOperationException or NotSupportedException)
         {
             // Output produced before the failure comes first, the reason last.

@@ -145,7 +145,7 @@ internal sealed class WorkspaceShell
         _workingDirectory = workingDirectory;
         // A tag passed in by the caller is kept, so processes started here can share a tag with
         // the caller's own.
-        var tag = environment?.GetValueOrDefault("ALDANIA_AGENT_TAG");
+        var tag = environment?.GetValueOrDefault(AgentProcessTag.VariableName);
         _tag = !string.IsNullOrEmpty(tag) ? tag : AgentProcessTag.New();
         _environment = AgentProcessTag.Merge(environment, _tag);
         _processes = processes;

@@ -439,22 +439,22 @@ internal sealed partial class ClaudeCodeConversation : IAgentConversation, IAsyn
     private void HandleAssistant(ClaudeAssistantStreamMessage message)
     {
         var now = DateTimeOffset.UtcNow;
-        foreach (var contents in ClaudeEntryMapper.FromAssistant(message, now))
+        foreach (var entry in ClaudeEntryMapper.FromAssistant(message, now))
         {
             lock (_lock)
             {
                 // A tool-use entry may already exist, created by a tool request that arrived
                 // before this assistant message.
-                var existing = contents.ToolCallId is null ? null : FindToolEntry(contents.ToolCallId);
+                var existing = entry.ToolCallId is null ? null : FindToolEntry(entry.ToolCallId);
                 if (existing is null)
                 {
-                    AddEntry(contents);
+                    AddEntry(entry);
                     continue;
                 }
 
                 // The existing entry's id and approval status are kept, so a status such as
                 // Pending or Approved survives when the message content replaces it.
-                ReplaceEntry(contents with { Id = existing.Id, ApprovalStatus = existing.ApprovalStatus });
+                ReplaceEntry(entry with { Id = existing.Id, ApprovalStatus = existing.ApprovalStatus });
             }
         }
 

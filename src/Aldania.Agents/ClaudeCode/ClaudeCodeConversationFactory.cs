@@ -101,7 +101,7 @@ internal sealed class ClaudeCodeConversationFactory : IClaudeCodeConversationFac
             PermissionMode: options.PermissionMode.ToClaude(),
             ModelId: model.ToCliModelId(),
             ResumeSessionId: options.ResumeSessionId,
-            (IReadOnlyList<string>?)null,
+            AdditionalArguments: null,
             CliPath: cliPath,
             SystemPromptAppendix: options.SystemPromptAppendix,
             McpServers: AgentMcpServers.ToDefinitions(options.McpServers),

@@ -125,8 +125,6 @@ public static class ClaudeCodeConversationOptionsExtensions
     {
         // Copies the record so the caller's options are not changed; the server array is rebuilt
         // rather than appended to.
-        var updated = options with { };
-
         var existing = options.McpServers ?? [];
         // The new server always goes last, after every existing one, with a duplicate name not
         // checked here.
@@ -137,7 +135,7 @@ public static class ClaudeCodeConversationOptionsExtensions
             combined[i++] = server;
         }
         combined[i] = new AgentHttpMcpServer(name, endpoint);
-        return updated with { McpServers = combined };
+        return options with { McpServers = combined };
     }
 
     /// <summary>

@@ -1,8 +1,4 @@
-using Aldania.Agents.Approvals;
 using Aldania.Agents.Conversations;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Text.Json;
 
 namespace Aldania.Agents.ClaudeCode;
 

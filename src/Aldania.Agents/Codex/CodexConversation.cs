@@ -517,7 +517,7 @@ internal sealed class CodexConversation : IAgentConversation
         threadId = SessionId,
         input = Input(text),
         model = CodexConversationFactory.ModelId(Model),
-        effort = _options.Effort is { } effort ? CodexEfforts.ToCodexValue(effort) : (string)null,
+        effort = _options.Effort is { } effort ? CodexEfforts.ToCodexValue(effort) : null,
         approvalPolicy = CodexPermissionModes.ToApprovalPolicy(PermissionMode),
         sandboxPolicy = CodexPermissionModes.ToSandboxPolicy(PermissionMode, _options.AdditionalDirectories)
     };

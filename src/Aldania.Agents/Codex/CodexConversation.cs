@@ -1166,10 +1166,10 @@ internal sealed class CodexConversation : IAgentConversation
         if (request.Wire is CodexCommandApprovalRequest command)
         {
             var input = CodexEntryMapper.AskedShellInput(started, command.Command, command.Cwd, command.Reason);
-            var asked = CodexEntryMapper.ToolCall(request.ItemId, "shell", input);
+            var asked = CodexEntryMapper.ToolCall(request.ItemId, CodexEntryMapper.ShellTool, input);
             return new PendingApproval(request.RequestId, asked, input, IsQuestion: false)
             {
-                Tool = new AgentToolRequest("shell", input, AgentToolKind.Shell,
+                Tool = new AgentToolRequest(CodexEntryMapper.ShellTool, input, AgentToolKind.Shell,
                     CodexEntryMapper.CommandOf(input))
             };
         }
@@ -1178,7 +1178,7 @@ internal sealed class CodexConversation : IAgentConversation
         var patchInput = CodexEntryMapper.AskedPatchInput(started, edit.GrantRoot, edit.Reason);
         return new PendingApproval(request.RequestId, call, patchInput, IsQuestion: false)
         {
-            Tool = new AgentToolRequest("apply_patch", patchInput, AgentToolKind.Write)
+            Tool = new AgentToolRequest(CodexEntryMapper.PatchTool, patchInput, AgentToolKind.Write)
         };
     }
 

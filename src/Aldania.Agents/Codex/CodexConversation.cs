@@ -1348,7 +1348,7 @@ internal sealed class CodexConversation : IAgentConversation
         {
             ReportExited(server, leaderExitCode);
             // Exit code zero ends the conversation without an error.
-            End(code, code == ServerExited ? null : $"Codex exited with code {code}");
+            End(code, code == 0 ? null : $"Codex exited with code {code}");
         }
     }
 

@@ -144,10 +144,9 @@ internal sealed class CodexConversationFactory
         // AgentResumeException naming the session id, so callers can tell the two apart.
         if (!Resumes(options))
             return new InvalidOperationException("Codex could not start a thread: " + reason, inner);
-        var modelProvider = Models.AgentModelProvider.Codex;
         // The inner exception is not passed on here, so for a failed resume only the reason text
         // is kept.
-        return new AgentResumeException(modelProvider, "Codex could not resume thread " + options.ResumeSessionId + ": " + reason);
+        return new AgentResumeException(AgentModelProvider.Codex, "Codex could not resume thread " + options.ResumeSessionId + ": " + reason);
     }
 
     async Task StopAsync(ICodexAppServer server)

@@ -15,5 +15,5 @@ public sealed record PendingApproval(
 {
     /// <summary>Tool request derived from the call's name and input.</summary>
     public AgentToolRequest Tool { get; init; } =
-        new AgentToolRequest(ToolCall.Name, Input, AgentToolKind.Other, null, null, null, null);
+        new AgentToolRequest(ToolCall.Name, Input, AgentToolKind.Other);
 }

@@ -223,9 +223,9 @@ internal sealed class AgentConversationFactory(
         // is also false, so IsToolEnabled is only asked about a tool that exists.
         if (options.Model.Provider is not AgentModelProvider.Codex
             && options.HostTools?.Registry is { } registry
-            && registry.HasTool("remember"))
+            && registry.HasTool(AgentMemoryTools.Remember))
         {
-            return registry.IsToolEnabled("remember");
+            return registry.IsToolEnabled(AgentMemoryTools.Remember);
         }
 
         return false;

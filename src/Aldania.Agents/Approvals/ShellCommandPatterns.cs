@@ -95,8 +95,8 @@ public sealed class ShellCommandPatterns
 
         // Checks that existing and new patterns together cover every occurrence, redirects
         // included; otherwise accepting the suggestions would still not allow the command.
-        var allSynthetic = new ShellCommandPatterns([.. _patterns, .. ReadLines(string.Join('\n', candidates))]);
-        return allSynthetic.Covers(occurrences) ? candidates : [];
+        var combined = new ShellCommandPatterns([.. _patterns, .. ReadLines(string.Join('\n', candidates))]);
+        return combined.Covers(occurrences) ? candidates : [];
     }
 
     /// <summary>

@@ -340,7 +340,7 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
                 invoker.IncludeDetailedErrors = true;
                 invoker.FunctionInvoker = InvokeToolAsync;
             })
-            .Use(inner => new HistoryLimitingChatClient(inner, model.ContextWindow is { } window && window > 0 ? window : 32000, NoteTrimmed))
+            .Use(inner => new HistoryLimitingChatClient(inner, model.ContextWindow is { } window && window > 0 ? window : HistoryLimitingChatClient.DefaultContextWindow, NoteTrimmed))
             .Build();
     }
 

@@ -428,7 +428,7 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
         {
             // With eight retries spent, a retryable failure that made no progress is surfaced
             // instead of retried.
-            var attempt = await RunAttemptAsync(ct, retries < 8);
+            var attempt = await RunAttemptAsync(ct, retries < ChatRetryPolicy.MaxRetries);
 
             if (attempt.Failure is not { } failure)
                 return;
@@ -623,7 +623,7 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
             _retryNoteRetries = retries;
             // The delay is rounded up to whole seconds, so 1.2 s shows as "Retrying in 2 s (retry
             // 1 of 8)".
-            SetRetryNote($"{reason} Retrying in {Math.Ceiling(delay.TotalSeconds):0} s (retry {retries} of 8).");
+            SetRetryNote($"{reason} Retrying in {Math.Ceiling(delay.TotalSeconds):0} s (retry {retries} of {ChatRetryPolicy.MaxRetries}).");
         }
     }
 

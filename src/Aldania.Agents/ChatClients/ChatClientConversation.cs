@@ -476,9 +476,6 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
     /// </summary>
     private async Task<Attempt> RunAttemptAsync(CancellationToken ct, bool retriesRemain)
     {
-        const string PlanModeSystemPrompt =
-            "Plan mode is on. Investigate and propose a plan; do not change files or run commands until the user leaves plan mode.";
-
         AgentModelProvider provider;
         IChatClient client;
         List<ChatMessage> messages;
@@ -501,8 +498,8 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
         // separated by a blank line; with none configured it stands alone.
         var systemPrompt = mode == AgentPermissionMode.Plan
             ? string.IsNullOrEmpty(_systemPrompt)
-                ? PlanModeSystemPrompt
-                : _systemPrompt + "\n\n" + PlanModeSystemPrompt
+                ? ChatToolPolicy.PlanPromptLine
+                : _systemPrompt + "\n\n" + ChatToolPolicy.PlanPromptLine
             : _systemPrompt;
         // With no (or an empty) system prompt and plan mode off, no system message is sent.
         if (!string.IsNullOrEmpty(systemPrompt))

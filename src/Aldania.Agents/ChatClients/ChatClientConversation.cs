@@ -946,7 +946,7 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
         // always-allow rule or permission change made while waiting applies to the calls still
         // queued.
         var decided = _approvals
-            .Select(approval => (approval, Decide(approval.Call)))
+            .Select(approval => (approval, decision: Decide(approval.Call)))
             .ToList();
 
         foreach (var (approval, decision) in decided)
@@ -964,13 +964,13 @@ internal sealed partial class ChatClientConversation : IChatClientConversation
         // While any call still needs the user, the asks are queued first in request order so the
         // user sees them in call order, and the settled calls wait behind them to be delivered in
         // the same message.
-        if (decided.Any(item => item.Item2.Outcome == ChatToolOutcome.Ask))
+        if (decided.Any(item => item.decision.Outcome == ChatToolOutcome.Ask))
         {
-            foreach (var (approval, _) in decided.Where(item => item.Item2.Outcome == ChatToolOutcome.Ask)
+            foreach (var (approval, _) in decided.Where(item => item.decision.Outcome == ChatToolOutcome.Ask)
                 .OrderBy(item => _requestOrder.IndexOf(item.approval.Request.RequestId)))
                 _approvals.Enqueue(approval);
 
-            foreach (var (approval, _) in decided.Where(item => item.Item2.Outcome != ChatToolOutcome.Ask)
+            foreach (var (approval, _) in decided.Where(item => item.decision.Outcome != ChatToolOutcome.Ask)
                 .OrderBy(item => _requestOrder.IndexOf(item.approval.Request.RequestId)))
                 _approvals.Enqueue(approval);
 

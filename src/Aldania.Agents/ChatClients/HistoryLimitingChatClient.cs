@@ -168,7 +168,7 @@ internal sealed class HistoryLimitingChatClient : DelegatingChatClient
     /// </summary>
     internal static bool IsContextOverflow(Exception exception)
     {
-        var current = (Exception?)exception;
+        var current = exception;
         while (current is not null)
         {
             // Matching is case-insensitive on substrings, so any exception whose message contains

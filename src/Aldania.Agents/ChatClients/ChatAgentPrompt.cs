@@ -35,7 +35,7 @@ internal static class ChatAgentPrompt
         TimeProvider time,
         CancellationToken ct)
     {
-        var builder = new StringBuilder(await prompts.GetAsync("coding-agent-base", ct));
+        var builder = new StringBuilder(await prompts.GetAsync(EmbeddedPromptSource.CodingAgentBase, ct));
 
         builder.Append("\n\n## Environment\n\n");
         builder.Append("- Working directory: ").Append(workingDirectory).Append('\n');

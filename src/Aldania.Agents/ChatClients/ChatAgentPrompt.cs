@@ -115,10 +115,8 @@ internal static class ChatAgentPrompt
         var content = text.Trim();
         // For example, with a 64 KB cap the note reads "Cut at 64 KB". This tells the model the
         // text is partial and that it should read the rest itself.
-        var instructionFileSource = truncated
+        return truncated
             ? $"{content}\n\n[Cut at {MaxInstructionBytes / 1024} KB; read the file for the rest.]"
             : content;
-
-        return instructionFileSource;
     }
 }

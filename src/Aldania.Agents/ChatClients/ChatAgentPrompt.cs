@@ -4,8 +4,8 @@ using Aldania.Agents.Prompts;
 namespace Aldania.Agents.ChatClients;
 
 /// <summary>
-/// The system prompt of a chat-loop coding-agent session (role 2 of the coding-agent
-/// spectrum — a model in a confined file loop): the managed base the user's managed-prompt
+/// The system prompt of a chat-loop coding-agent session (a model in a confined file
+/// loop): the managed base the user's managed-prompt
 /// editing governs, the environment block, project instructions straight from the working
 /// folder, the memory file and any conversation appendix.
 /// </summary>

@@ -7,7 +7,7 @@ namespace Aldania.Agents.OneShot;
 /// <summary>
 /// Request for a typed, single-turn inference in a chained workflow: prompt +
 /// guardrails + optional constrained-decoding options + the chat pipeline.
-/// Fallback chains are built at the app layer (spine.fallback), not here.
+/// Fallback chains are built at the app layer, not here.
 /// </summary>
 public sealed record AgentOneShotRequest<T>(
 

@@ -19,7 +19,7 @@ public static class AgentModels
         AgentModelProvider.ClaudeCode => ClaudeCode.All,
         AgentModelProvider.OpenAI => OpenAI.All,
         AgentModelProvider.Anthropic => Anthropic.All,
-        AgentModelProvider.Codex => Agents.Models.AgentModels.Codex.All,
+        AgentModelProvider.Codex => Codex.All,
         AgentModelProvider.Local => [],
         _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, null),
     };
@@ -30,7 +30,7 @@ public static class AgentModels
         AgentModelProvider.ClaudeCode => ClaudeCode.Default,
         AgentModelProvider.OpenAI => OpenAI.Gpt6Sol,
         AgentModelProvider.Anthropic => Anthropic.Sonnet5,
-        AgentModelProvider.Codex => Agents.Models.AgentModels.Codex.Default,
+        AgentModelProvider.Codex => Codex.Default,
         AgentModelProvider.Local => throw new ArgumentException(
             "Local models have no default; they come from the local server.", nameof(provider)),
         _ => throw new ArgumentOutOfRangeException(nameof(provider), provider, null),
@@ -72,8 +72,8 @@ public static class AgentModels
         if (provider == AgentModelProvider.Codex)
         {
             return string.IsNullOrWhiteSpace(id) ||
-                   string.Equals(id, Agents.Models.AgentModels.Codex.Default.Id, StringComparison.OrdinalIgnoreCase)
-                ? Agents.Models.AgentModels.Codex.Default
+                   string.Equals(id, Codex.Default.Id, StringComparison.OrdinalIgnoreCase)
+                ? Codex.Default
                 : new AgentModel(
                     AgentModelProvider.Codex, id, id, Pricing: null, EffortLevels: null,
                     DefaultEffort: null, ContextWindow: null);

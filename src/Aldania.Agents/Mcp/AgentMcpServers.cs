@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using Aldania.Agents.Conversations;
 using Aldania.Agents.Protocols.Mcp;
 
 namespace Aldania.Agents.Mcp;
@@ -51,9 +52,9 @@ internal static partial class AgentMcpServers
             }
 
             // The package sets this variable on every process it starts.
-            if (server is AgentStdioMcpServer { Environment: { } env } && env.Keys.Any(key => string.Equals(key, "ALDANIA_AGENT_TAG", StringComparison.OrdinalIgnoreCase)))
+            if (server is AgentStdioMcpServer { Environment: { } env } && env.Keys.Any(key => string.Equals(key, AgentProcessTag.VariableName, StringComparison.OrdinalIgnoreCase)))
             {
-                throw new ArgumentException($"The MCP server '{name}' sets {"ALDANIA_AGENT_TAG"}, which the package sets on every process it starts.", nameof(servers));
+                throw new ArgumentException($"The MCP server '{name}' sets {AgentProcessTag.VariableName}, which the package sets on every process it starts.", nameof(servers));
             }
         }
     }

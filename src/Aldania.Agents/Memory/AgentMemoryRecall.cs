@@ -68,7 +68,7 @@ internal sealed class AgentMemoryRecall(
     {
         // Line endings are normalised first, so the blank-line search below also finds the first
         // paragraph in a prompt stored with CRLF endings.
-        var text = (await prompts.GetAsync("memory-instructions", ct))
+        var text = (await prompts.GetAsync(EmbeddedPromptSource.MemoryInstructions, ct))
             .Replace("\r\n", "\n");
         if (request.CanSave)
         {

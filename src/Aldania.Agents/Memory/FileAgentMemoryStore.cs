@@ -134,7 +134,7 @@ internal sealed class FileAgentMemoryStore(
         {
             return $"\"{name}\" is not a memory name. Use lowercase words or "
                 + "digits joined by single hyphens, at most "
-                + "64 characters, such as "
+                + $"{AgentMemoryFile.MaxNameLength} characters, such as "
                 + "small-commits.";
         }
         if (description.Length == 0)
@@ -147,10 +147,10 @@ internal sealed class FileAgentMemoryStore(
             return "The description must be one line.";
         }
         // The limit counts UTF-16 characters, not bytes as the content limit does.
-        if (description.Length > 200)
+        if (description.Length > AgentMemoryFile.MaxDescriptionLength)
         {
             return $"The description is {description.Length} characters; the most "
-                + "is 200.";
+                + $"is {AgentMemoryFile.MaxDescriptionLength}.";
         }
         if (content.Length == 0)
         {

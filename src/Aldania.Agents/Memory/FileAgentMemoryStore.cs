@@ -36,7 +36,7 @@ internal sealed class FileAgentMemoryStore(
         {
             // Unreadable folders list as empty, so recall never fails because of the disk.
             names = Directory.Exists(folder)
-                ? Directory.EnumerateFiles(folder, "*.md", SearchOption.TopDirectoryOnly)
+                ? Directory.EnumerateFiles(folder, "*" + AgentMemoryFile.Extension, SearchOption.TopDirectoryOnly)
                     .ToList()
                 : [];
         }
@@ -89,7 +89,7 @@ internal sealed class FileAgentMemoryStore(
         }
 
         Directory.CreateDirectory(folder);
-        var target = Path.Combine(folder, name + ".md");
+        var target = Path.Combine(folder, name + AgentMemoryFile.Extension);
         // Checked before the move, so a concurrent save of the same name can report Saved when it
         // actually replaced.
         var replacing = File.Exists(target);
@@ -119,7 +119,7 @@ internal sealed class FileAgentMemoryStore(
         {
             return Task.FromResult(false);
         }
-        var path = Path.Combine(folder, name + ".md");
+        var path = Path.Combine(folder, name + AgentMemoryFile.Extension);
         if (!File.Exists(path))
         {
             return Task.FromResult(false);

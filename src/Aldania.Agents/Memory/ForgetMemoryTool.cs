@@ -30,7 +30,7 @@ public sealed class ForgetMemoryInput
 /// a memory that has gone stale is worse than none, so an agent that
 /// notices one is wrong is told how to remove it.
 /// </summary>
-[McpTool(Name = "forget", Description =
+[McpTool(Name = AgentMemoryTools.Forget, Description =
     "Deletes a note from the shared memory that is wrong or no longer true.")]
 public sealed class ForgetMemoryTool(
     IAgentMemoryStores stores,

@@ -8,7 +8,7 @@ namespace Aldania.Agents.Memory;
 /// Saves a note to the shared memory that later agents read, whatever the model and whatever the app.
 /// </summary>
 [McpTool(
-    Name = "remember",
+    Name = AgentMemoryTools.Remember,
     Description = "Saves a note to the shared memory that later agents read, in any Aldania app and on any model. Save only what the person told you or corrected.")]
 public sealed class RememberMemoryTool : IMcpTool<RememberMemoryInput>
 {

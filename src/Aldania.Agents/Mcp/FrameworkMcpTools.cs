@@ -34,7 +34,7 @@ public static class FrameworkMcpTools
             function = function.WithKind(AgentToolKind.Host);
             // A null predicate means every tool requires approval.
             return (requiresApproval?.Invoke(descriptor) ?? true)
-                ? (AIFunction)new ApprovalRequiredAIFunction(function)
+                ? new ApprovalRequiredAIFunction(function)
                 : function;
         }));
         return functions.AsReadOnly();
